@@ -8,10 +8,7 @@ using Tiger.Model;
 
 namespace Tiger.Api.Controllers.Base
 {
-    [Route("api/[controller]/[action]")]
-    [EnableCors("Any")]
-    [ApiController]
-    public class BaseController : ControllerBase
+    public partial class BaseController : ControllerBase
     {
         /// <summary>
         /// 基础分页列表查询
@@ -56,26 +53,6 @@ namespace Tiger.Api.Controllers.Base
         }
 
         /// <summary>
-        /// 基础删除
-        /// </summary>
-        /// <param name="action"></param>
-        /// <returns></returns>
-        [HttpPost, Route("Delete")]
-        public async Task<IActionResult> Delete(ApiAction action)
-        {
-            ApiAction response;
-            try
-            {
-                response = action.GetResponse(await Biz.Base.DeleteAsync(action.NewDataEntity(), action.GetDataEntity(), action.IsAsync));
-            }
-            catch (Exception ex)
-            {
-                response = action.GetResponse().CatchExceptionWithLog(ex);
-            }
-            return Ok(response);
-        }
-
-        /// <summary>
         /// 导出文件
         /// </summary>
         /// <param name="action"></param>
@@ -108,29 +85,6 @@ namespace Tiger.Api.Controllers.Base
             try
             {
                 response = await Biz.Base.UploadAsync(HttpContext.Request.Form.Files, action.NewDataEntity(), action.Data, action.IsAsync);
-            }
-            catch (Exception ex)
-            {
-                response = action.GetResponse().CatchExceptionWithLog(ex);
-            }
-            return Ok(response);
-        }
-
-        /// <summary>
-        /// 导入excel
-        /// </summary>
-        /// <param name="action"></param>
-        /// <returns></returns>
-        [HttpPost, Route("ImportExcel")]
-        [RequestSizeLimit(1_024 * 1_024 * 200)]//200M
-        public async Task<IActionResult> ImportExcel([FromForm] ApiAction<ImportInput> action)
-        {
-            ApiAction response;
-            IImportExcel biz = null!;
-            try
-            {
-                biz = DI.Resolve(action.Data!.typeFullName) as IImportExcel;
-                response = action.GetResponse(await biz.Import(action.NewDataEntity(), action.Data));
             }
             catch (Exception ex)
             {

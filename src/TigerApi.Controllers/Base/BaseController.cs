@@ -12,10 +12,7 @@ namespace Tiger.Api.Controllers.Base
     /// <summary>
     /// WebApi
     /// </summary>
-    [Route("api/[controller]/[action]")]
-    [EnableCors("Any")]
-    [ApiController]
-    public class BaseController : ControllerBase
+    public partial class BaseController : ControllerBase
     {
         /// <summary>
         /// 处理请求模型
@@ -63,7 +60,7 @@ namespace Tiger.Api.Controllers.Base
         /// <param name="action"></param>
         /// <param name="authOption"></param>
         /// <returns></returns>
-        public async virtual Task<IActionResult> DoActionWithValidation(ApiActionExt action, AuthOption authOption) // 处理对数据库的操作结果
+        public async virtual Task<IActionResult> DoActionWithValidation(ApiActionExt action, [FromQuery] AuthOption authOption) // 处理对数据库的操作结果
         {
             ApiAction result;
             try

@@ -13,9 +13,6 @@ namespace Tiger.Api.Controllers.Base
     /// <summary>
     /// 基础控制器类
     /// </summary>
-    [Route("api/[controller]/[action]")]
-    [ApiController]
-    [EnableCors("Any")]
     public partial class BaseController : ControllerBase
     {
         /// <summary>

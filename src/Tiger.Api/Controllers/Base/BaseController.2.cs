@@ -10,9 +10,6 @@ using Tiger.Model;
 
 namespace Tiger.Api.Controllers.Base
 {
-    [Route("api/[controller]/[action]")]
-    [EnableCors("Any")]
-    [ApiController]
     public partial class BaseController : ControllerBase
     {
         public async Task<IActionResult> RequestAsync(ApiActionExt action)

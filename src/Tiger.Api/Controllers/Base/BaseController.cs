@@ -14,9 +14,10 @@ using Tiger.Model.File;
 using Microsoft.AspNetCore.Builder;
 using System.Collections.Generic;
 using Permissions = Tiger.Model.Permissions;
-using Tiger.Api.iBiz.Biz;
+using static Tiger.Api.iBiz.Biz;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Tiger.Api.Controllers.Base
 {
@@ -25,6 +26,68 @@ namespace Tiger.Api.Controllers.Base
     [ApiController]
     public partial class BaseController : ControllerBase
     {
+        private readonly Repository<WMS_TASK> _tasks;
+        private readonly Repository<SYS_MESSAGE> _sysMessageRepository;
+        private readonly Repository<WMS_LOCATION_INVENTORY> _locationInventoryRepository;
+        private readonly Repository<WMS_INVENTORY> _inventoryRepository;
+        private readonly ILogger<BaseController> _logger;
+
+        public BaseController(iBiz.Biz.Business business, Repository<WMS_TASK> tasks, Repository<SYS_MESSAGE> sysMessageRepository,
+            Repository<WMS_LOCATION_INVENTORY> locationInventoryRepository, Repository<WMS_INVENTORY> inventoryRepository, ILogger<BaseController> logger)
+        {
+            Business = business;
+            _tasks = tasks;
+            _sysMessageRepository = sysMessageRepository;
+            _locationInventoryRepository = locationInventoryRepository;
+            _inventoryRepository = inventoryRepository;
+            _logger = logger;
+        }
+
+        /// <summary>
+        /// 通用业务
+        /// </summary>
+        private iBiz.Biz.Business Business { get; }
+
+        /// <summary>
+        /// 有备注时记录操作备注和业务编码
+        /// </summary>
+        private void AddRemarkExecute(object remarkExecuteObj, bool isExecute, object[] parameters)
+        {
+            if (!remarkExecuteObj.IsNullOrEmpty())
+            {
+                _logger.LogInformation("{BizCode} {Remark}", parameters.Length > 1 ? parameters[1] : null, remarkExecuteObj);
+            }
+        }
+
+        /// <summary>
+        /// JSON 作为 Entity 表的无类型记录
+        /// </summary>
+        private object HandleJson(ApiAction action, string json)
+        {
+            return JObject.Parse(json);
+        }
+
+        /// <summary>
+        /// JSON 对象不变，新实体以 Data 填充
+        /// </summary>
+        private object HandleJson(ApiAction action, object entity)
+        {
+            if (entity is JToken)
+            {
+                return entity;
+            }
+            JsonConvert.PopulateObject(action.Data.ToString(), entity);
+            return entity;
+        }
+
+        /// <summary>
+        /// JSON 或以 Data 填充的新实体，作为该模型
+        /// </summary>
+        private object HandleJson(ApiAction action, object entity, Type type)
+        {
+            return type == null ? entity : entity is JToken json ? json.ToObject(type) : HandleJson(action, entity);
+        }
+
         #region Add
         /// <summary>
         /// 新增
@@ -550,29 +613,6 @@ namespace Tiger.Api.Controllers.Base
                 AddRemarkExecute(action.RemarkExecuteObj, true, parameters);
                 var result = await Business.QueryCountAsync(BaseDBConfig.GetEntityType(action.Entity, action.BizCode), query, parameters);
                 return Ok(action.GetResponse(result, true));
-            }
-
-            catch (Exception ex)
-            {
-                return Ok(action.CatchExceptionWithLog(ex));
-            }
-        }
-        #endregion
-
-        #region IsExist
-        /// <summary>
-        /// 根据表名和属性判断数据是否已经存在, (表名，列名，值，逗号隔开，批量次数）
-        /// </summary>
-        /// <param name="action"></param>
-        /// <returns></returns>
-        [HttpPost]
-        public async Task<IActionResult> IsExist([FromBody] ApiAction action)
-        {
-            try
-            {
-                var parameters = new object[] { true, action.BizCode };
-                AddRemarkExecute(action.RemarkExecuteObj, true, parameters);
-                return Ok(await Business.IsExist(action, BaseDBConfig.GetEntityType(action.Entity, action.BizCode), parameters));
             }
 
             catch (Exception ex)

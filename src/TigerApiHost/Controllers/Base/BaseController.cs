@@ -14,9 +14,6 @@ using Tiger.Model;
 
 namespace Tiger.Api.Controllers.Base
 {
-    [Route("api/[controller]/[action]")]
-    [EnableCors("Any")]
-    [ApiController]
     public partial class BaseController : ControllerBase
     {
         public async Task<IActionResult> Create(ApiAction action)
@@ -111,28 +108,6 @@ namespace Tiger.Api.Controllers.Base
             }
             return Ok(json);
         }
-        /// <summary>
-        /// 删除，主键集合
-        /// </summary>
-        /// <param name="action"></param>
-        /// <returns></returns>
-        public async Task<IActionResult> Delete(ApiAction action)
-        {
-            var json = action.GetResponse();
-            try
-            {
-                var thisobject = action.GetDataEntity();
-                int[] ids = (int[])thisobject.GetType().GetProperty("ids").GetValue(thisobject);
-               
-                json = await Biz.Base.DeleteAsync(ids, action.IsAsync);
-            }
-            catch (Exception ex)
-            {
-                //记录异常日志
-                json = action.GetResponse().CatchExceptionWithLog(ex);
-            }
-            return Ok(json);
-        }
         public async Task<IActionResult> DeleteStr(ApiAction action)
         {
             var json = action.GetResponse();
@@ -157,45 +132,6 @@ namespace Tiger.Api.Controllers.Base
                 var thisobject = action.GetDataEntity();
                 string[] ids = new string[] { ((int)thisobject.GetType().GetProperty("id").GetValue(thisobject)).ToString() };
                 json = await Biz.Base.DeleteAsync(ids, action.IsAsync);
-            }
-            catch (Exception ex)
-            {
-                //记录异常日志
-                json = action.GetResponse().CatchExceptionWithLog(ex);
-            }
-            return Ok(json);
-        }
-        public async Task<IActionResult> Update(ApiAction action)
-        {
-            ApiAction json;
-            try
-            {
-                json = action.GetResponse(await Biz.Base.UpdateAsync(action.GetDataEntity(), action.IsAsync));
-            }
-            catch (Exception ex)
-            {
-                //记录异常日志
-                json = action.GetResponse().CatchExceptionWithLog(ex);
-            }
-            return Ok(json);
-        }
-        public async Task<IActionResult> Query(ApiAction action)
-        {
-            var json = action.GetResponse();
-            try
-            {
-                Assembly assembly = Assembly.Load("Tiger.Model");
-                var requestType = assembly.GetType(string.Format("Tiger.Model.{0}", action.Request.objectName));
-                if (requestType == null)
-                {
-                    requestType = assembly.GetType(string.Format("Tiger.Model.{0}", action.Request.objectName + "Filter"));
-                }
-                if (requestType == null)
-                {
-                    throw new ApiException("对象从Json转换为类型失败");
-
-                }
-                json = await Biz.Base.QueryAsync((IFilter)JsonConvert.DeserializeObject(action.RequestJsonString, requestType), true);
             }
             catch (Exception ex)
             {

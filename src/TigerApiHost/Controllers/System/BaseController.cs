@@ -12,10 +12,7 @@ using Tiger.Model;
 namespace Tiger.Api.Controllers.Base
 {
 
-    [EnableCors("Any")]
-    [Route("api/[controller]/[action]")]
-    [ApiController]
-    public class BaseController : ControllerBase
+    public partial class BaseController : ControllerBase
     {
         public async Task<IActionResult> BaseQuery(ApiActionExt action)
         {

@@ -1,0 +1,152 @@
+using Microsoft.AspNetCore.Http;
+using Microsoft.Data.Sqlite;
+using Newtonsoft.Json.Linq;
+using Rhea.Common;
+using Tiger.Model;
+using Tiger.Model.Ext;
+
+namespace Tiger.Api.iBiz
+{
+    public static partial class Biz
+    {
+        /// <summary>
+        /// 通用记录业务，表与分页取自当前请求
+        /// </summary>
+        public static class Base
+        {
+            private static ApiActionExt Current => ApiAction.Current ?? new ApiActionExt();
+
+            private static ApiAction Respond(Result result)
+            {
+                return Current.GetResponse(result);
+            }
+
+            private static Result Write(object records, Func<SqliteTransaction, string, object, object> write)
+            {
+                Db.Write(Db.Each(records), Current.Entity, write);
+                return new Result { Data = records };
+            }
+
+            public static async Task<Result> AddAsync(object entity, bool isAsync) => Write(entity, Db.Insert);
+
+            public static async Task<Result> AddListAsync(object entities, bool isAsync) => Write(entities, Db.Insert);
+
+            public static async Task<ApiAction> CreateAsync(object entity, bool isAsync) => Respond(Write(entity, Db.Insert));
+
+            public static async Task<ApiAction> BatchCreateAsync(object entities, bool isAsync) => Respond(Write(entities, Db.Insert));
+
+            public static async Task<Result> UpdateAsync(object entity, bool isAsync) => Write(entity, Db.Update);
+
+            public static async Task<ApiAction> BatchUpdateAsync(object entities, bool isAsync) => Respond(Write(entities, Db.Update));
+
+            public static async Task<Result> SaveAsync(object entity, bool isAsync) => Write(entity, Db.Save);
+
+            public static async Task<Result> SaveListAsync(object entities, bool isAsync) => Write(entities, Db.Save);
+
+            public static async Task<ApiAction> SaveAsync(object entity, object data, bool isAsync) => Respond(Write(data, Db.Save));
+
+            public static async Task<Result> DeleteAsync(object entities, bool isAsync) => Write(entities, Db.DeleteRecord);
+
+            /// <summary>
+            /// 按主键删除当前表的记录
+            /// </summary>
+            public static async Task<ApiAction> DeleteAsync(string[] ids, bool isAsync)
+            {
+                var query = Db.KeysQuery(BaseDBConfig.GetEntityType(Current.Entity, null), ids);
+                return Respond(new Result { Data = Db.Run(tx => Db.Delete(tx, Current.Entity, query.Where, query.SqlParameters)) });
+            }
+
+            /// <summary>
+            /// 先按主键删除再新增
+            /// </summary>
+            public static async Task<Result> AddAfterDeleteAsync(object entities)
+            {
+                return Write(entities, (tx, table, record) => Db.Insert(tx, table, Db.DeleteRecord(tx, table, record)));
+            }
+
+            /// <summary>
+            /// 按主键取一条
+            /// </summary>
+            public static async Task<ApiAction> GetEntityAsync(object entity, bool isAsync)
+            {
+                var result = Find(null, Db.Row(entity).ToQueryEntity());
+                return Respond(new Result { Data = Db.Each(result.Data).FirstOrDefault() });
+            }
+
+            public static async Task<Result> QueryAsync(object filter, bool isAsync, bool needInclude) => Find(null, filter, null, needInclude);
+
+            public static async Task<Result> QueryAsync(object entity, object filter, bool isAsync, bool needInclude) => Find(entity, filter, null, needInclude);
+
+            public static async Task<Result> QueryByAuthAsync(object filter, AuthOption option, bool isAsync, bool needInclude) => Find(null, filter, option, needInclude);
+
+            public static async Task<Result> QueryByAuthAsync(object entity, object filter, AuthOption option, bool isAsync, bool needInclude) => Find(entity, filter, option, needInclude);
+
+            public static async Task<Result> QueryPageAsync(object filter, bool isAsync, bool needInclude) => Find(null, filter, null, needInclude);
+
+            public static async Task<Result> QueryByAuthPageAsync(object filter, AuthOption option, bool isAsync, bool needInclude) => Find(null, filter, option, needInclude);
+
+            public static async Task<ApiAction> QueryPageAsync(object entity, object filter, bool isAsync) => Respond(Find(entity, filter));
+
+            public static async Task<Result> QuerySqlAsync(object entity, object filter, bool isAsync, bool needInclude) => Find(entity, filter, null, needInclude);
+
+            public static async Task<Result> QuerySqlAsync(object filter, bool isAsync, bool needInclude) => Find(null, filter, null, needInclude);
+
+            public static async Task<Result> QuerySqlWithTokenValidationAsync(object filter, AuthOption option, bool isAsync, bool needInclude) => Find(null, filter, option, needInclude);
+
+            public static async Task<Result> CountAsync(object entity, object filter, bool isAsync) => Total(Find(entity, filter), false);
+
+            public static async Task<Result> CountByAuthAsync(object entity, object filter, AuthOption option, bool isAsync) => Total(Find(entity, filter, option), false);
+
+            public static async Task<Result> IsExistAsync(object entity, object filter, bool isAsync) => Total(Find(entity, filter), true);
+
+            public static async Task<Result> IsExistByAuthAsync(object entity, object filter, AuthOption option, bool isAsync) => Total(Find(entity, filter, option), true);
+
+            public static async Task<ApiAction> ExportExcelAsync(object entity, ExportInput input, bool isAsync)
+            {
+                throw new NotImplementedException();
+            }
+
+            public static async Task<ApiAction> UploadAsync(IFormFileCollection files, object entity, UploadInput input, bool isAsync)
+            {
+                throw new NotImplementedException();
+            }
+
+            private static Result Total(Result result, bool exists)
+            {
+                return result.IsSuccessed ? new Result { Data = exists ? result.TotalCount > 0 : result.TotalCount, TotalCount = result.TotalCount } : result;
+            }
+
+            /// <summary>
+            /// 按过滤条件查询当前表；有 AuthOption 时须为有效登录，有 ORG_CODE 的表只查登录组织的
+            /// </summary>
+            private static Result Find(object entity, object filter, AuthOption option = null, bool needInclude = false)
+            {
+                var condition = filter as QueryEntity ?? Db.Filter(filter is PageInput page ? page.Where : filter);
+                var query = JObject.FromObject(Current).ToObject<QueryEntity>();
+                query.Entity = entity?.GetType().Name ?? Current.Entity;
+                query.Where = condition.Where;
+                query.Sql = condition.Sql;
+                query.SqlParameters = condition.SqlParameters ?? new Dictionary<string, object>();
+                if (filter is PageInput input)
+                {
+                    query.PageIndex = input.PageIndex;
+                    query.PageSize = input.PageSize;
+                }
+                if (option != null)
+                {
+                    var login = Tiger.Business.Login.Find(option.Token);
+                    if (login == null)
+                    {
+                        return new Result { IsSuccessed = false, Message = "登录已失效，请重新登录" };
+                    }
+                    if (BaseDBConfig.GetEntityType(query.Entity, null)?.GetProperty("ORG_CODE") != null)
+                    {
+                        query.Where = (string.IsNullOrEmpty(query.Where) ? "" : $"({query.Where}) AND ") + "ORG_CODE = @AUTH_ORG_CODE";
+                        query.SqlParameters["AUTH_ORG_CODE"] = login.OrgCode;
+                    }
+                }
+                return Db.Select(query.ToQueryEntityByContext(), needInclude);
+            }
+        }
+    }
+}

@@ -1,0 +1,149 @@
+using Dapper;
+using Microsoft.Data.Sqlite;
+using Newtonsoft.Json.Linq;
+using Rhea.Common;
+using Tiger.Model;
+using Tiger.Model.Ext;
+
+namespace Tiger.Api.iBiz
+{
+    public static partial class Biz
+    {
+        /// <summary>
+        /// 控制器的通用业务
+        /// </summary>
+        public class Business
+        {
+            public async Task<ApiAction> AddAsync(ApiAction action, object record, params object[] parameters)
+            {
+                return action.GetResponse(Db.Write(new List<object> { record }, action.Entity, Db.Insert)[0]);
+            }
+
+            public async Task<ApiAction> AddListAsync(ApiAction action, List<object> list, params object[] parameters)
+            {
+                return action.GetResponse(Db.Write(list, action.Entity, Db.Insert));
+            }
+
+            public async Task<ApiAction> UpdateAsync(ApiAction action, object record, params object[] parameters)
+            {
+                return action.GetResponse(Db.Write(new List<object> { record }, action.Entity, Db.Update)[0]);
+            }
+
+            public async Task<ApiAction> UpdateListAsync(ApiAction action, List<object> list, params object[] parameters)
+            {
+                return action.GetResponse(Db.Write(list, action.Entity, Db.Update));
+            }
+
+            /// <summary>
+            /// 删除：where 文本、主键、where 文本列表（一个事务）或查询条件，Data 为删除条数
+            /// </summary>
+            public async Task<ApiAction> DeleteAsync(ApiAction action, Type entityType, object where, object[] parameters, string[] keys = null)
+            {
+                var table = entityType?.Name ?? action.Entity;
+                return action.GetResponse(Db.Run(tx => Queries(entityType, where, keys).Sum(q => Db.Delete(tx, table, q.Where, q.SqlParameters))));
+            }
+
+            private static List<QueryEntity> Queries(Type entityType, object where, string[] keys)
+            {
+                return keys != null ? new List<QueryEntity> { Db.KeysQuery(entityType, keys) }
+                    : where is List<string> list ? list.ConvertAll(w => w.ToQueryEntityByContext().ToQueryEntity())
+                    : new List<QueryEntity> { where as QueryEntity ?? (where as string).ToQueryEntity() };
+            }
+
+            public async Task<ApiAction> DeleteInventory_I(ApiAction action, Type entityType, object where, object[] parameters, string[] keys = null)
+            {
+                return await DeleteInventory_M(action, entityType, where, parameters, null, new Repository<WMS_INVENTORY>(), keys);
+            }
+
+            /// <summary>
+            /// 删除库存单据并从 WMS_INVENTORY 扣回数量，先经 validate 检查
+            /// </summary>
+            public async Task<ApiAction> DeleteInventory_M(ApiAction action, Type entityType, object where, object[] parameters,
+                Func<SqliteTransaction, Repository<WMS_INVENTORY>, Business, string, List<JObject>, ApiAction> validate,
+                Repository<WMS_INVENTORY> inventoryRepository, string[] keys = null)
+            {
+                var table = entityType?.Name ?? action.Entity;
+                var queries = Queries(entityType, where, keys);
+                return Db.Run(tx =>
+                {
+                    var rows = queries.SelectMany(q => Db.Rows(tx, table, q.Where, q.SqlParameters)).ToList();
+                    var validation = validate?.Invoke(tx, inventoryRepository, this, action.BizCode, rows);
+                    if (validation?.Success == false)
+                    {
+                        return validation;
+                    }
+                    foreach (var row in rows)
+                    {
+                        foreach (var stock in inventoryRepository.Query(tx, "MATERIAL_CODE = @code", new { code = (string)row["MATERIAL_CODE"] }))
+                        {
+                            stock.QTY -= (decimal)row["QTY"];
+                            inventoryRepository.Save(tx, stock);
+                        }
+                    }
+                    return action.GetResponse(queries.Sum(q => Db.Delete(tx, table, q.Where, q.SqlParameters)));
+                });
+            }
+
+            /// <summary>
+            /// 库存是否够扣
+            /// </summary>
+            public ApiAction ValidateInventoryOperation(SqliteTransaction sugar, Repository<WMS_INVENTORY> dBContext, Business iBusiness,
+                string bizCode, List<JObject> list, string actionName)
+            {
+                foreach (var material in list.GroupBy(r => (string)r["MATERIAL_CODE"]))
+                {
+                    var stock = dBContext.Query(sugar, "MATERIAL_CODE = @code", new { code = material.Key }).Sum(s => s.QTY);
+                    if (stock < material.Sum(r => (decimal)r["QTY"]))
+                    {
+                        return new ApiAction($"物料 {material.Key} 库存不足，{actionName} 后库存将小于零", false);
+                    }
+                }
+                return new ApiAction();
+            }
+
+            public async Task<ApiAction> QueryPageAsync(ApiActionExt action, QueryEntity query)
+            {
+                return action.GetResponse(Db.Select(query));
+            }
+
+            public Task<ApiAction> QuerySQLAsync(ApiActionExt action, QueryEntity query) => QueryPageAsync(action, query);
+
+            public Task<ApiAction> QuerySQLPageAsync(ApiActionExt action, QueryEntity query) => QueryPageAsync(action, query);
+
+            /// <summary>
+            /// BAS_CUSTOM_QUERY 中该 BizCode 的 SQL，按 Data 的 Where 过滤
+            /// </summary>
+            public async Task<ApiAction> QueryCustomAsync(ApiActionExt action, string bizCode)
+            {
+                var custom = Db.Run(tx => Db.Rows(tx, nameof(BAS_CUSTOM_QUERY), "BIZ_CODE = @bizCode", new { bizCode })).FirstOrDefault()
+                    ?? throw new Exception($"未配置自定义查询 {bizCode}");
+                var query = JObject.FromObject(action).ToObject<QueryEntity>();
+                query.Sql = (string)custom["SQL_TEXT"];
+                query.Where = (action.Data as JObject)?["Where"]?.ToString();
+                return action.GetResponse(Db.Select(query.ToQueryEntityByContext()));
+            }
+
+            public Task<ApiAction> QueryCustomPageAsync(ApiActionExt action, string bizCode) => QueryCustomAsync(action, bizCode);
+
+            public async Task<Result> QueryCountAsync(Type entityType, QueryEntity query, object[] parameters)
+            {
+                return new Result { Data = Db.Count(query) };
+            }
+
+            public async Task<int> ExecuteSqlCommandAsync(string sql, bool isAsync)
+            {
+                return Db.Run(tx => tx.Connection.Execute(sql, null, tx));
+            }
+
+            public async Task<ApiAction> ImportExcel(string entity, ImportInput input, string bizCode, object[] parameters)
+            {
+                throw new NotImplementedException();
+            }
+
+            public async Task<ApiAction> ValidateTableImport(string entity, ImportValidateInput input, string bizCode, object[] parameters)
+            {
+                throw new NotImplementedException();
+            }
+        }
+    }
+}

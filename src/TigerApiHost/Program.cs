@@ -16,7 +16,7 @@ namespace TigerApiHost
         public static void Main(string[] args)
         {
             var builder = WebApplication.CreateBuilder(args);
-            builder.Services.AddControllers()
+            builder.Services.AddControllers(o => o.SuppressAsyncSuffixInActionNames = false)
                 .AddNewtonsoftJson(o => o.SerializerSettings.ContractResolver = new DefaultContractResolver())
                 .ConfigureApiBehaviorOptions(o => o.InvalidModelStateResponseFactory = context => new OkObjectResult(new ApiAction(
                     string.Join("; ", context.ModelState.Values.SelectMany(v => v.Errors).Select(e => e.ErrorMessage)), false)));

@@ -37,6 +37,7 @@ namespace TigerApiHost
             Biz.BizConfig.Configuration = app.Configuration;
             DI.ServiceProvider = app.Services;
             Biz.Db.CreateTables();
+            app.Services.GetService<TskJobService>();
             var upload = Path.GetFullPath(Path.Combine(app.Configuration["UploadAddress"], "upload"));
             Directory.CreateDirectory(Path.Combine(upload, "Template"));
             app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(upload), RequestPath = app.Configuration["DownloadAddress"] });

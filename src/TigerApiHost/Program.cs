@@ -38,9 +38,8 @@ namespace TigerApiHost
             DI.ServiceProvider = app.Services;
             Biz.Db.CreateTables();
             app.Services.GetService<TskJobService>();
-            var upload = Path.GetFullPath(Path.Combine(app.Configuration["UploadAddress"], "upload"));
-            Directory.CreateDirectory(Path.Combine(upload, "Template"));
-            app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(upload), RequestPath = app.Configuration["DownloadAddress"] });
+            Directory.CreateDirectory(Path.Combine(Biz.BizConfig.UploadFolder, "Template"));
+            app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(Biz.BizConfig.UploadFolder), RequestPath = app.Configuration["DownloadAddress"] });
             app.UseCors("Any");
             app.MapControllers();
             app.Run();

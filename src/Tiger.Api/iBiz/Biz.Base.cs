@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.Data.Sqlite;
+using MiniExcelLibs;
 using Newtonsoft.Json.Linq;
 using Rhea.Common;
 using Tiger.Model;
@@ -101,14 +102,34 @@ namespace Tiger.Api.iBiz
 
             public static async Task<Result> IsExistByAuthAsync(object entity, object filter, AuthOption option, bool isAsync) => Total(Find(entity, filter, option), true);
 
+            /// <summary>
+            /// 把 Where 下的记录写为上传目录中的 .xlsx，答其下载地址
+            /// </summary>
             public static async Task<ApiAction> ExportExcelAsync(object entity, ExportInput input, bool isAsync)
             {
-                throw new NotImplementedException();
+                var result = Find(entity, input?.Where);
+                var fileName = input?.FileName ?? $"{Current.Entity}_{DateTime.Now:yyyyMMddHHmmss}.xlsx";
+                var rows = Db.Each(result.Data).Select(r => Db.Values(Db.Row(r))).ToList();
+                MiniExcel.SaveAs(Path.Combine(BizConfig.UploadFolder, fileName), rows, overwriteFile: true);
+                return Respond(new Result { Data = BizConfig.Link(fileName), TotalCount = rows.Count });
             }
 
+            /// <summary>
+            /// 保存表单中的文件到上传目录（可带子目录），答各自的下载地址
+            /// </summary>
             public static async Task<ApiAction> UploadAsync(IFormFileCollection files, object entity, UploadInput input, bool isAsync)
             {
-                throw new NotImplementedException();
+                var folder = Directory.CreateDirectory(Path.Combine(BizConfig.UploadFolder, input?.Folder ?? "")).FullName;
+                var links = new List<string>();
+                foreach (var file in files)
+                {
+                    using (var stream = File.Create(Path.Combine(folder, file.FileName)))
+                    {
+                        await file.CopyToAsync(stream);
+                    }
+                    links.Add(BizConfig.Link(input?.Folder, file.FileName));
+                }
+                return Respond(new Result { Data = links });
             }
 
             private static Result Total(Result result, bool exists)

@@ -39,6 +39,19 @@ namespace Tiger.Api.iBiz
         public static class BizConfig
         {
             public static IConfiguration Configuration { get; set; }
+
+            /// <summary>
+            /// 上传目录 UploadAddress/upload
+            /// </summary>
+            public static string UploadFolder => Path.GetFullPath(Path.Combine(Configuration["UploadAddress"] ?? "", "upload"));
+
+            /// <summary>
+            /// 上传目录中文件的下载地址
+            /// </summary>
+            public static string Link(params string[] parts)
+            {
+                return string.Join("/", parts.Prepend(Configuration["DownloadAddress"]).Where(p => !string.IsNullOrEmpty(p)));
+            }
         }
 
         /// <summary>
@@ -123,7 +136,7 @@ namespace Tiger.Api.iBiz
                 return Run(tx => records.Select(r => write(tx, TableOf(r, entity), r)).ToList());
             }
 
-            private static Dictionary<string, object> Values(JObject row)
+            public static Dictionary<string, object> Values(JObject row)
             {
                 return row.Properties().ToDictionary(p => p.Name, p => ((JValue)p.Value).Value);
             }

@@ -2,6 +2,7 @@ using Dapper;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
 using Rhea.Common;
+using Tiger.IBusiness;
 using Tiger.Model;
 using Tiger.Model.Ext;
 
@@ -135,14 +136,14 @@ namespace Tiger.Api.iBiz
                 return Db.Run(tx => tx.Connection.Execute(sql, null, tx));
             }
 
-            public async Task<ApiAction> ImportExcel(string entity, ImportInput input, string bizCode, object[] parameters)
+            public Task<ApiAction> ImportExcel(string entity, ImportInput input, string bizCode, object[] parameters)
             {
-                throw new NotImplementedException();
+                return DI.Resolve<IImportExcel>().Import(entity, input);
             }
 
-            public async Task<ApiAction> ValidateTableImport(string entity, ImportValidateInput input, string bizCode, object[] parameters)
+            public Task<ApiAction> ValidateTableImport(string entity, ImportValidateInput input, string bizCode, object[] parameters)
             {
-                throw new NotImplementedException();
+                return DI.Resolve<IImportExcel>().ValidateTableImport(entity, input);
             }
         }
     }

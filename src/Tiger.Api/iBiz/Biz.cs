@@ -71,7 +71,7 @@ namespace Tiger.Api.iBiz
                 {
                     foreach (var type in Tables)
                     {
-                        var columns = type.GetProperties().Where(p => p.PropertyType.IsValueType || p.PropertyType == typeof(string))
+                        var columns = type.GetProperties().Where(p => IsColumn(p.PropertyType))
                             .Select(p => p.Name == "id" ? "id INTEGER PRIMARY KEY AUTOINCREMENT" : p.Name == "ID" ? "ID TEXT PRIMARY KEY" : $"{p.Name} {SqlType(p.PropertyType)}");
                         tx.Connection.Execute($"CREATE TABLE IF NOT EXISTS {type.Name} ({string.Join(", ", columns)})", null, tx);
                     }
@@ -109,7 +109,13 @@ namespace Tiger.Api.iBiz
             public static JObject Row(object record)
             {
                 var row = record as JObject ?? JObject.FromObject(record);
-                return new JObject(row.Properties().Where(p => p.Value is JValue));
+                var type = record is JObject ? null : record.GetType();
+                return new JObject(row.Properties().Where(p => p.Value is JValue && (type == null || IsColumn(type.GetProperty(p.Name).PropertyType))));
+            }
+
+            private static bool IsColumn(Type type)
+            {
+                return type.IsValueType || type == typeof(string);
             }
 
             public static string KeyOf(JObject row)

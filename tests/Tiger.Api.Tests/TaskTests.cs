@@ -41,6 +41,7 @@ namespace Tiger.Api.Tests
             Assert.True((bool)job["Running"]);
             Assert.True(await Ticks(1) >= 2);
             await api.Post("Tsk/PauseJob", new { Data = id });
+            await Task.Delay(300);
             var paused = (int)(await Job(id))["Job"]["RUN_COUNT"];
             await Task.Delay(1300);
             Assert.Equal(paused, (int)(await Job(id))["Job"]["RUN_COUNT"]);
@@ -61,6 +62,7 @@ namespace Tiger.Api.Tests
             await api.Post("Tsk/AddTskJob", new { Data = new { JOB_NAME = "fluent", JOB_SQL = "INSERT INTO TICK VALUES (3)", PERIOD = 1 } });
             await Until(async () => await Ticks(3), n => (int)n > 0);
             await api.Post("Tsk/RemoveTskJob", new { Data = "fluent" });
+            await Task.Delay(300);
             var count = await Ticks(3);
             await Task.Delay(1300);
             Assert.Equal(count, await Ticks(3));

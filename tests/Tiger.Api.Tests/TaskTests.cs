@@ -47,7 +47,7 @@ namespace Tiger.Api.Tests
             Assert.Equal(paused, (int)(await Job(id))["Job"]["RUN_COUNT"]);
             await api.Post("Tsk/RemoveJob", new { Data = id });
             Assert.Equal(JTokenType.Null, (await Job(id)).Type);
-            Assert.Empty((await api.Post("Tsk/GetJobs", new { }))["Data"].Where(j => (string)j["Job"]["ID"] == id));
+            Assert.DoesNotContain((await api.Post("Tsk/GetJobs", new { }))["Data"], j => (string)j["Job"]["ID"] == id);
         }
 
         [Fact]

@@ -28,9 +28,10 @@ namespace Tiger.Business
 
         private static ApiAction Insert(object entity, List<JObject> rows)
         {
-            var type = Biz.BaseDBConfig.GetEntityType(Table(entity), null);
+            var table = Table(entity);
+            var type = Biz.BaseDBConfig.GetEntityType(table, null);
             var records = rows.ConvertAll(r => type == null ? r : r.ToObject(type));
-            Biz.Db.Write(records, Table(entity), Biz.Db.Insert);
+            Biz.Db.Write(records, table, Biz.Db.Insert);
             return new ApiAction { Data = records.Count };
         }
 

@@ -223,7 +223,12 @@ namespace Tiger.Api.iBiz
 
             public static List<JObject> Rows(SqliteTransaction tx, string table, string where, object parameters)
             {
-                return tx.Connection.Query($"SELECT * FROM {table}{Where(where)}", parameters, tx).Select(r => JObject.FromObject((object)r)).ToList();
+                return Query(tx, $"SELECT * FROM {table}{Where(where)}", parameters);
+            }
+
+            private static List<JObject> Query(SqliteTransaction tx, string sql, object parameters)
+            {
+                return tx.Connection.Query(sql, parameters, tx).Select(r => JObject.FromObject((object)r)).ToList();
             }
 
             /// <summary>
@@ -266,7 +271,12 @@ namespace Tiger.Api.iBiz
 
             public static int Count(QueryEntity query)
             {
-                return Run(tx => tx.Connection.ExecuteScalar<int>($"SELECT COUNT(*) FROM ({BaseSql(query)})", query.SqlParameters, tx));
+                return Run(tx => Count(tx, query));
+            }
+
+            private static int Count(SqliteTransaction tx, QueryEntity query)
+            {
+                return tx.Connection.ExecuteScalar<int>($"SELECT COUNT(*) FROM ({BaseSql(query)})", query.SqlParameters, tx);
             }
 
             /// <summary>
@@ -280,10 +290,10 @@ namespace Tiger.Api.iBiz
                 var take = query.PageSize > 0 ? query.PageSize : query.Take > 0 ? query.Take : query.MaxNumber > 0 ? query.MaxNumber : -1;
                 var skip = query.PageSize > 0 ? (Math.Max(query.PageIndex, 1) - 1) * query.PageSize : query.Skip;
                 var sql = BaseSql(query) + (sorting.Count > 0 ? " ORDER BY " + string.Join(", ", sorting) : "") + $" LIMIT {take} OFFSET {skip}";
-                var total = Count(query);
                 return Run(tx =>
                 {
-                    var rows = tx.Connection.Query(sql, query.SqlParameters, tx).Select(r => JObject.FromObject((object)r)).ToList();
+                    var total = Count(tx, query);
+                    var rows = Query(tx, sql, query.SqlParameters);
                     var data = type == null ? rows : new JArray(rows).ToObject(typeof(List<>).MakeGenericType(type));
                     if (needInclude)
                     {

@@ -84,23 +84,26 @@ namespace Rhea.Common
         }
 
         /// <summary>
-        /// 以当前登录替换 {UserCode} 和 {OrgCode}
+        /// 以给定令牌（没有时为 Authorization 头）的登录替换 {UserCode} 和 {OrgCode}
         /// </summary>
-        public static string ToQueryEntityByContext(this string text)
+        public static string ToQueryEntityByContext(this string text, string token = null)
         {
             if (text == null || !text.Contains("{UserCode}") && !text.Contains("{OrgCode}"))
             {
                 return text;
             }
-            var token = DI.Resolve<IHttpContextAccessor>()?.HttpContext?.Request.Headers.Authorization.ToString();
+            token ??= DI.Resolve<IHttpContextAccessor>()?.HttpContext?.Request.Headers.Authorization.ToString();
             var login = Tiger.Business.Login.Find(token);
             return text.Replace("{UserCode}", login?.UserCode).Replace("{OrgCode}", login?.OrgCode);
         }
 
-        public static QueryEntity ToQueryEntityByContext(this QueryEntity query)
+        /// <summary>
+        /// 替换查询条件和 SQL 中的 {UserCode} 和 {OrgCode}
+        /// </summary>
+        public static QueryEntity ToQueryEntityByContext(this QueryEntity query, string token = null)
         {
-            query.Where = query.Where.ToQueryEntityByContext();
-            query.Sql = query.Sql.ToQueryEntityByContext();
+            query.Where = query.Where.ToQueryEntityByContext(token);
+            query.Sql = query.Sql.ToQueryEntityByContext(token);
             return query;
         }
     }

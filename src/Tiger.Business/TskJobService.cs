@@ -94,6 +94,10 @@ namespace Tiger.Business
         /// </summary>
         public ApiAction AddJob(object entity, TskJobParam param)
         {
+            if (param.PERIOD < 1)
+            {
+                return new ApiAction($"任务周期须至少 1 秒，不能是 {param.PERIOD}", false);
+            }
             var job = new TSK_JOB { JOB_NAME = param.JOB_NAME, JOB_SQL = param.JOB_SQL, PERIOD = param.PERIOD, STATUS = 1 };
             Biz.Db.Run(tx => Biz.Db.Insert(tx, nameof(TSK_JOB), job));
             Schedule(job);
@@ -182,6 +186,10 @@ namespace Tiger.Business
         /// </summary>
         public async Task<ApiAction> SaveTskJob(TskParameter parameter)
         {
+            if (parameter.PERIOD < 1)
+            {
+                return new ApiAction($"任务周期须至少 1 秒，不能是 {parameter.PERIOD}", false);
+            }
             var job = new TSK_JOB { JOB_NAME = parameter.JOB_NAME, JOB_SQL = parameter.JOB_SQL, PERIOD = parameter.PERIOD };
             return new ApiAction { Data = Biz.Db.Run(tx => Biz.Db.Insert(tx, nameof(TSK_JOB), job)) };
         }

@@ -39,7 +39,7 @@ namespace TigerApiHost
             Biz.Db.CreateTables();
             app.Services.GetService<TskJobService>();
             Directory.CreateDirectory(Path.Combine(Biz.BizConfig.UploadFolder, "Template"));
-            app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(Biz.BizConfig.UploadFolder), RequestPath = app.Configuration["DownloadAddress"] });
+            app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(Biz.BizConfig.UploadFolder), RequestPath = app.Configuration["DownloadAddress"], ServeUnknownFileTypes = true, DefaultContentType = "application/octet-stream" });
             app.UseCors("Any");
             app.MapControllers();
             app.Run();

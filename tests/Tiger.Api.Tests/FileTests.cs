@@ -12,7 +12,7 @@ namespace Tiger.Api.Tests
 
         private async Task<JObject> Upload(string path, string field, params (string Name, string Value)[] fields)
         {
-            var form = new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes("hello")), field, "h.txt" } };
+            var form = new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes("hello")), field, "label.prn" } };
             foreach (var (name, value) in fields)
             {
                 form.Add(new StringContent(value), name);

@@ -53,7 +53,7 @@ namespace Tiger.Api.Tests
         {
             var login = await api.Post("Login/LoginAsync", new { Data = new { UserCode = "admin", Password = "123456" } });
             var options = new { Token = (string)login["Data"]["Token"] };
-            var users = await api.Post("Base/BaseQuery", new { Entity = "SYS_USER", Data = "USER_CODE = '{UserCode}' OR 1 = 1", Options = options });
+            var users = await api.Post("Base/BaseQuery", new { Entity = "SYS_USER", Data = "USER_CODE = '{UserCode}'", Options = options });
             Assert.Equal("admin", (string)Assert.Single(users["Data"])["USER_CODE"]);
             var expired = await api.Post("Base/RequestAsync", new { Entity = "SYS_USER", Data = new { }, Options = new { Token = "old" } });
             Assert.False((bool)expired["Success"]);

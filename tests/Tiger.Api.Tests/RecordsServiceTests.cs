@@ -47,8 +47,10 @@ namespace Tiger.Api.Tests
             await api.Post("Base/DeleteWhere", new { Entity = "SYS_ORG", Data = new[] { "ID = 'D3'", "ID = 'D4'" } });
             await api.Post("Base/DeleteStr", new { Entity = "SYS_ORG", DataType = "IdInput", Data = new { id = "D5" } });
             Assert.Equal(0, await Total("ID LIKE 'D%'"));
-            var bad = await api.Post("Base/DeleteWhere", new { Entity = "SYS_ORG", Data = new[] { "ID = 'x'", "no such column" } });
+            await Orgs("D6");
+            var bad = await api.Post("Base/DeleteWhere", new { Entity = "SYS_ORG", Data = new[] { "ID = 'D6'", "no such column" } });
             Assert.False((bool)bad["Success"]);
+            Assert.Equal(1, await Total("ID = 'D6'"));
         }
 
         [Fact]

@@ -78,6 +78,16 @@ namespace Tiger.Api.Tests
             Assert.True((bool)job["Running"]);
             await api.Post("Tsk/RemoveJob", new { Data = id });
         }
+
+        [Fact]
+        public async Task PeriodBelowOneIsRefused()
+        {
+            var added = await api.Post("Tsk/AddJob", new { Data = new { JOB_NAME = "zero", JOB_SQL = "SELECT 1", PERIOD = 0 } });
+            var saved = await api.Post("Tsk/SaveTskJob", new { Data = new { JOB_NAME = "zero", JOB_SQL = "SELECT 1", PERIOD = 0 } });
+            Assert.False((bool)added["Success"]);
+            Assert.False((bool)saved["Success"]);
+            Assert.DoesNotContain((await api.Post("Tsk/GetJobs", new { }))["Data"], j => (string)j["Job"]["JOB_NAME"] == "zero");
+        }
     }
 
     public class TasksOffTests : IClassFixture<TasksOffTests.Factory>

@@ -166,7 +166,7 @@ namespace Tiger.Api.iBiz
                         query.SqlParameters["AUTH_ORG_CODE"] = login.OrgCode;
                     }
                 }
-                return Db.Select(query.ToQueryEntityByContext(), needInclude);
+                return Db.Select(query.ToQueryEntityByContext(option?.Token), needInclude);
             }
         }
     }

@@ -66,6 +66,9 @@ namespace Rhea.Common
             return response;
         }
 
+        /// <summary>
+        /// 新建类型化数据的响应
+        /// </summary>
         public ApiAction GetResponse<TData>(TData data = default)
         {
             return GetResponse(data, true);
@@ -136,12 +139,12 @@ namespace Rhea.Common
 
     public class ApiAction : ApiAction<object>
     {
-        private static readonly AsyncLocal<ApiActionExt> current = new AsyncLocal<ApiActionExt>();
+        private static readonly AsyncLocal<ApiActionExt> _current = new AsyncLocal<ApiActionExt>();
 
         /// <summary>
         /// 当前请求
         /// </summary>
-        public static ApiActionExt Current { get => current.Value; set => current.Value = value; }
+        public static ApiActionExt Current { get => _current.Value; set => _current.Value = value; }
 
         public ApiAction()
         {
@@ -184,7 +187,7 @@ namespace Rhea.Common
     /// </summary>
     public class ApiActionExt : ApiAction
     {
-        private QueryEntity query;
+        private QueryEntity _query;
 
         public bool NeedInclude { get; set; }
         public string SelectColumns { get; set; }
@@ -202,19 +205,28 @@ namespace Rhea.Common
         public int Skip { get; set; }
         public Dictionary<string, object> SqlParameters { get; set; }
 
+        /// <summary>
+        /// 转为不带查询条件的请求
+        /// </summary>
         public ApiAction ToApiAction()
         {
             return JObject.FromObject(this).ToObject<ApiAction>();
         }
 
+        /// <summary>
+        /// 保存要执行的查询
+        /// </summary>
         public void ExecuteResult(QueryEntity query)
         {
-            this.query = query;
+            _query = query;
         }
 
+        /// <summary>
+        /// 执行保存的查询，答响应
+        /// </summary>
         public async Task<ApiAction> ExecuteResultAsync()
         {
-            return ToApiAction().GetResponse(Biz.Db.Select(query));
+            return ToApiAction().GetResponse(Biz.Db.Select(_query));
         }
     }
 
@@ -228,6 +240,9 @@ namespace Rhea.Common
         public object Data { get; set; }
         public int TotalCount { get; set; }
 
+        /// <summary>
+        /// 以此结果作请求的响应
+        /// </summary>
         public ApiAction GetResponse(ApiAction action)
         {
             return action.GetResponse(this);

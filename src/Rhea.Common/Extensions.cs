@@ -13,6 +13,9 @@ namespace Rhea.Common
     {
         public static IServiceProvider ServiceProvider { get; set; }
 
+        /// <summary>
+        /// 从容器取服务
+        /// </summary>
         public static T Resolve<T>()
         {
             return ServiceProvider.GetService<T>();
@@ -33,11 +36,17 @@ namespace Rhea.Common
     /// </summary>
     public static class Extensions
     {
+        /// <summary>
+        /// 是否为 null、空字符串或空集合
+        /// </summary>
         public static bool IsNullOrEmpty(this object obj)
         {
             return obj == null || obj is IEnumerable list && !list.GetEnumerator().MoveNext();
         }
 
+        /// <summary>
+        /// 转为整数
+        /// </summary>
         public static int ToInt32(this object obj)
         {
             return Convert.ToInt32(obj);
@@ -56,6 +65,9 @@ namespace Rhea.Common
             return trimmed.StartsWith("{") ? JObject.Parse(trimmed).ToQueryEntity() : new QueryEntity { Where = trimmed };
         }
 
+        /// <summary>
+        /// 转为查询条件，并设表、列和最大条数
+        /// </summary>
         public static QueryEntity ToQueryEntity(this string text, string entity, string selectColumns, int maxNumber)
         {
             var query = text.ToQueryEntity();
@@ -116,6 +128,9 @@ namespace Rhea.Common.SqlSugarX
     /// </summary>
     public static class ExpressionExtensions
     {
+        /// <summary>
+        /// 两个条件的与
+        /// </summary>
         public static Expression<Func<T, bool>> And<T>(this Expression<Func<T, bool>> left, Expression<Func<T, bool>> right)
         {
             return Expression.Lambda<Func<T, bool>>(Expression.AndAlso(left.Body, Expression.Invoke(right, left.Parameters)), left.Parameters);

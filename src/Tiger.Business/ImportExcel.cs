@@ -35,11 +35,17 @@ namespace Tiger.Business
             return new ApiAction { Data = records.Count };
         }
 
+        /// <summary>
+        /// 把上传的 Excel 导入表中
+        /// </summary>
         public async Task<ApiAction> Import(object entity, ImportInput input)
         {
             return Insert(entity, ReadFile(input.FileName));
         }
 
+        /// <summary>
+        /// 把 Rows 中的记录导入表中
+        /// </summary>
         public async Task<ApiAction> ImportBatch(object entity, ImportInput input)
         {
             return Insert(entity, input.Rows);

@@ -13,8 +13,8 @@ namespace Tiger.Business
     /// </summary>
     public class Login : ILogin
     {
-        private static readonly ConcurrentDictionary<string, LoginInfo> bsLogins = new ConcurrentDictionary<string, LoginInfo>();
-        private static readonly ConcurrentDictionary<string, LoginInfo> csLogins = new ConcurrentDictionary<string, LoginInfo>();
+        private static readonly ConcurrentDictionary<string, LoginInfo> _bsLogins = new ConcurrentDictionary<string, LoginInfo>();
+        private static readonly ConcurrentDictionary<string, LoginInfo> _csLogins = new ConcurrentDictionary<string, LoginInfo>();
 
         /// <summary>
         /// 登录信息
@@ -34,18 +34,24 @@ namespace Tiger.Business
         /// </summary>
         public static LoginInfo Find(string token)
         {
-            return bsLogins.TryGetValue(token ?? "", out var login) || csLogins.TryGetValue(token ?? "", out login) ? login : null;
+            return _bsLogins.TryGetValue(token ?? "", out var login) || _csLogins.TryGetValue(token ?? "", out login) ? login : null;
         }
 
+        /// <summary>
+        /// BS 登录，密码为明文
+        /// </summary>
         public Task<ApiAction> BSLogin(ApiAction<UserInfo> action)
         {
             var md5 = Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(action.Data?.Password ?? "")));
-            return SignIn(action, bsLogins, md5);
+            return SignIn(action, _bsLogins, md5);
         }
 
+        /// <summary>
+        /// CS 登录，密码已是 md5
+        /// </summary>
         public Task<ApiAction> CSLogin(ApiAction<UserInfo> action)
         {
-            return SignIn(action, csLogins, action.Data?.Password);
+            return SignIn(action, _csLogins, action.Data?.Password);
         }
 
         private static async Task<ApiAction> SignIn(ApiAction<UserInfo> action, ConcurrentDictionary<string, LoginInfo> logins, string md5)
@@ -77,7 +83,7 @@ namespace Tiger.Business
         /// </summary>
         public async Task<ApiAction> BSSwitchOrgCode(string token, string org, string fty)
         {
-            if (!bsLogins.TryGetValue(token ?? "", out var login))
+            if (!_bsLogins.TryGetValue(token ?? "", out var login))
             {
                 return new ApiAction("登录已失效，请重新登录", false);
             }
@@ -90,18 +96,42 @@ namespace Tiger.Business
             return new ApiAction { Data = login };
         }
 
-        public Task<ApiAction> GetBSLoginInfo(string token) => GetLoginInfo(bsLogins, token);
+        /// <summary>
+        /// BS 登录信息
+        /// </summary>
+        public Task<ApiAction> GetBSLoginInfo(string token)
+        {
+            return GetLoginInfo(_bsLogins, token);
+        }
 
-        public Task<ApiAction> GetCSLoginInfo(string token) => GetLoginInfo(csLogins, token);
+        /// <summary>
+        /// CS 登录信息
+        /// </summary>
+        public Task<ApiAction> GetCSLoginInfo(string token)
+        {
+            return GetLoginInfo(_csLogins, token);
+        }
 
         private static async Task<ApiAction> GetLoginInfo(ConcurrentDictionary<string, LoginInfo> logins, string token)
         {
             return logins.TryGetValue(token ?? "", out var login) ? new ApiAction { Data = login } : new ApiAction("登录已失效，请重新登录", false);
         }
 
-        public Task<ApiAction> BSLogout(string token) => Logout(bsLogins, token);
+        /// <summary>
+        /// BS 登出
+        /// </summary>
+        public Task<ApiAction> BSLogout(string token)
+        {
+            return Logout(_bsLogins, token);
+        }
 
-        public Task<ApiAction> CSLogout(string token) => Logout(csLogins, token);
+        /// <summary>
+        /// CS 登出
+        /// </summary>
+        public Task<ApiAction> CSLogout(string token)
+        {
+            return Logout(_csLogins, token);
+        }
 
         private static async Task<ApiAction> Logout(ConcurrentDictionary<string, LoginInfo> logins, string token)
         {

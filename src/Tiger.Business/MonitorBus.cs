@@ -9,11 +9,14 @@ namespace Tiger.Business
     /// </summary>
     public class MonitorBus : IMonitorBus
     {
-        private readonly ClientMonitor clientMonitor = new ClientMonitor();
+        private readonly ClientMonitor _clientMonitor = new ClientMonitor();
 
+        /// <summary>
+        /// 客户端监控
+        /// </summary>
         public ClientMonitor GetClientMonitor()
         {
-            return clientMonitor;
+            return _clientMonitor;
         }
     }
 
@@ -22,12 +25,15 @@ namespace Tiger.Business
     /// </summary>
     public class ClientMonitor
     {
-        private readonly ConcurrentDictionary<string, object> clients = new ConcurrentDictionary<string, object>();
+        private readonly ConcurrentDictionary<string, object> _clients = new ConcurrentDictionary<string, object>();
 
+        /// <summary>
+        /// 记录客户端心跳，答记录和服务器时间
+        /// </summary>
         public async Task<ApiAction> Heartbeat(Client client, string ip)
         {
             var record = new { client.ID, client.Name, client.Version, IP = ip, Time = DateTime.Now };
-            clients[client.ID ?? ip] = record;
+            _clients[client.ID ?? ip] = record;
             return new ApiAction { Data = new { Client = record, ServerTime = DateTime.Now } };
         }
     }

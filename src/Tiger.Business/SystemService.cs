@@ -21,12 +21,15 @@ namespace Tiger.Business
         /// </summary>
         private static List<JObject> Tree(List<JObject> nodes, string codeField, string root, Func<string, IEnumerable<JObject>> extra = null)
         {
-            List<JObject> Children(Func<JObject, bool> pick) => nodes.Where(pick).Select(node =>
+            List<JObject> Children(Func<JObject, bool> pick)
             {
-                var code = (string)node[codeField];
-                node["children"] = new JArray(Children(c => (string)c["PARENT_CODE"] == code).Concat(extra?.Invoke(code) ?? new List<JObject>()));
-                return node;
-            }).ToList();
+                return nodes.Where(pick).Select(node =>
+                {
+                    var code = (string)node[codeField];
+                    node["children"] = new JArray(Children(c => (string)c["PARENT_CODE"] == code).Concat(extra?.Invoke(code) ?? new List<JObject>()));
+                    return node;
+                }).ToList();
+            }
             return string.IsNullOrEmpty(root)
                 ? Children(n => !nodes.Any(p => (string)p[codeField] == (string)n["PARENT_CODE"]))
                 : Children(n => (string)n["PARENT_CODE"] == root);
@@ -47,6 +50,9 @@ namespace Tiger.Business
             return new ApiAction { Data = Tree(menus, "MENU_CODE", rootCode) };
         }
 
+        /// <summary>
+        /// 全部菜单树，按名称和状态过滤
+        /// </summary>
         public async Task<ApiAction> getMenuListAll(string menuName, string status)
         {
             var menus = Rows(nameof(SYS_MENU), "(@menuName IS NULL OR MENU_NAME LIKE '%' || @menuName || '%') AND (@status IS NULL OR STATUS = @status) ORDER BY SEQ", new { menuName, status });
@@ -61,6 +67,9 @@ namespace Tiger.Business
             return action.GetResponse(Biz.Db.Run(tx => Biz.Db.Save(tx, nameof(SYS_MENU), action.Data.Menu)));
         }
 
+        /// <summary>
+        /// 组织树，按名称和状态过滤
+        /// </summary>
         public async Task<ApiAction> getOrgTreeList(string deptName, string status)
         {
             var orgs = Rows(nameof(SYS_ORG), "(@deptName IS NULL OR ORG_NAME LIKE '%' || @deptName || '%') AND (@status IS NULL OR STATUS = @status)", new { deptName, status });
@@ -145,6 +154,9 @@ namespace Tiger.Business
             return unknown.Count > 0 ? new ApiAction($"{table} 中不存在 {string.Join(",", unknown)}", false) : null;
         }
 
+        /// <summary>
+        /// 参数组中的参数
+        /// </summary>
         public async Task<ApiAction> getSysParam(string group, string code)
         {
             return new ApiAction { Data = Rows(nameof(SYS_PARAM), "PRMG_CODE = @group AND PARAM_CODE = @code", new { group, code }).FirstOrDefault() };

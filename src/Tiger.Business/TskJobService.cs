@@ -12,14 +12,14 @@ namespace Tiger.Business
     /// </summary>
     public class TskJobService : IBizContext, ITskJob, IDisposable
     {
-        private readonly bool enabled;
-        private readonly ConcurrentDictionary<string, Timer> timers = new ConcurrentDictionary<string, Timer>();
-        private readonly ConcurrentDictionary<string, Timer> fluentJobs = new ConcurrentDictionary<string, Timer>();
+        private readonly bool _enabled;
+        private readonly ConcurrentDictionary<string, Timer> _timers = new ConcurrentDictionary<string, Timer>();
+        private readonly ConcurrentDictionary<string, Timer> _fluentJobs = new ConcurrentDictionary<string, Timer>();
 
         public TskJobService(IConfiguration configuration)
         {
-            enabled = configuration.GetValue<bool>("TaskEnabled");
-            if (enabled)
+            _enabled = configuration.GetValue<bool>("TaskEnabled");
+            if (_enabled)
             {
                 Jobs("STATUS = 1", null).ForEach(job => Schedule(job));
             }
@@ -30,7 +30,7 @@ namespace Tiger.Business
         /// </summary>
         public TskJobService GetInterfaceService()
         {
-            return enabled ? this : null;
+            return _enabled ? this : null;
         }
 
         private static List<TSK_JOB> Jobs(string where, object parameters)
@@ -40,9 +40,9 @@ namespace Tiger.Business
 
         private void Schedule(TSK_JOB job)
         {
-            Stop(timers, job.ID);
+            Stop(_timers, job.ID);
             var period = TimeSpan.FromSeconds(job.PERIOD);
-            timers[job.ID] = new Timer(_ => Execute(job.ID), null, period, period);
+            _timers[job.ID] = new Timer(_ => Execute(job.ID), null, period, period);
         }
 
         private static void Stop(ConcurrentDictionary<string, Timer> jobs, string key)
@@ -118,28 +118,37 @@ namespace Tiger.Business
             stored.JOB_SQL = job.JOB_SQL ?? stored.JOB_SQL;
             stored.PERIOD = job.PERIOD > 0 ? job.PERIOD : stored.PERIOD;
             Biz.Db.Run(tx => Biz.Db.Update(tx, nameof(TSK_JOB), stored));
-            if (timers.ContainsKey(stored.ID))
+            if (_timers.ContainsKey(stored.ID))
             {
                 Schedule(stored);
             }
             return new ApiAction { Data = stored };
         }
 
+        /// <summary>
+        /// 开始任务
+        /// </summary>
         public void StartJob(string id)
         {
             SetStatus(id, 1);
             Jobs("ID = @id", new { id }).ForEach(Schedule);
         }
 
+        /// <summary>
+        /// 暂停任务
+        /// </summary>
         public void PauseJob(string id)
         {
             SetStatus(id, 0);
-            Stop(timers, id);
+            Stop(_timers, id);
         }
 
+        /// <summary>
+        /// 删除任务
+        /// </summary>
         public void RemoveJob(string id)
         {
-            Stop(timers, id);
+            Stop(_timers, id);
             Biz.Db.Run(tx => Biz.Db.Delete(tx, nameof(TSK_JOB), "ID = @id", new { id }));
         }
 
@@ -148,12 +157,15 @@ namespace Tiger.Business
         /// </summary>
         public object GetJob(string id)
         {
-            return Jobs("ID = @id", new { id }).Select(job => new { Job = job, Running = timers.ContainsKey(job.ID) }).FirstOrDefault();
+            return Jobs("ID = @id", new { id }).Select(job => new { Job = job, Running = _timers.ContainsKey(job.ID) }).FirstOrDefault();
         }
 
+        /// <summary>
+        /// 全部任务及是否在运行
+        /// </summary>
         public object GetJobs()
         {
-            return Jobs(null, null).Select(job => new { Job = job, Running = timers.ContainsKey(job.ID) }).ToList();
+            return Jobs(null, null).Select(job => new { Job = job, Running = _timers.ContainsKey(job.ID) }).ToList();
         }
 
         /// <summary>
@@ -170,15 +182,18 @@ namespace Tiger.Business
         /// </summary>
         public ApiAction AddTskJob(object entity, FluentJobParam param)
         {
-            Stop(fluentJobs, param.JOB_NAME);
+            Stop(_fluentJobs, param.JOB_NAME);
             var period = TimeSpan.FromSeconds(param.PERIOD);
-            fluentJobs[param.JOB_NAME] = new Timer(_ => RunSql(param.JOB_SQL), null, period, period);
+            _fluentJobs[param.JOB_NAME] = new Timer(_ => RunSql(param.JOB_SQL), null, period, period);
             return new ApiAction { Data = param };
         }
 
+        /// <summary>
+        /// 删除内存中的任务
+        /// </summary>
         public void RemovefJob(string name)
         {
-            Stop(fluentJobs, name);
+            Stop(_fluentJobs, name);
         }
 
         /// <summary>
@@ -194,10 +209,13 @@ namespace Tiger.Business
             return new ApiAction { Data = Biz.Db.Run(tx => Biz.Db.Insert(tx, nameof(TSK_JOB), job)) };
         }
 
+        /// <summary>
+        /// 停止全部计时器
+        /// </summary>
         public void Dispose()
         {
-            timers.Keys.ToList().ForEach(id => Stop(timers, id));
-            fluentJobs.Keys.ToList().ForEach(name => Stop(fluentJobs, name));
+            _timers.Keys.ToList().ForEach(id => Stop(_timers, id));
+            _fluentJobs.Keys.ToList().ForEach(name => Stop(_fluentJobs, name));
         }
     }
 }

@@ -10,11 +10,14 @@ namespace Tiger.Common.People
     /// </summary>
     public class SmsSend
     {
-        private static readonly SmsSend instance = new SmsSend();
+        private static readonly SmsSend _instance = new SmsSend();
 
+        /// <summary>
+        /// 唯一实例
+        /// </summary>
         public static SmsSend GetInstance()
         {
-            return instance;
+            return _instance;
         }
 
         /// <summary>

@@ -13,6 +13,9 @@ namespace TigerApiHost
     /// </summary>
     public class Program
     {
+        /// <summary>
+        /// 启动程序
+        /// </summary>
         public static void Main(string[] args)
         {
             var builder = WebApplication.CreateBuilder(args);

@@ -4,11 +4,11 @@ namespace SmsGateway
 {
     public class SmsGatewayClient
     {
-        private readonly string outbox;
+        private readonly string _outbox;
 
         public SmsGatewayClient(string outbox)
         {
-            this.outbox = outbox;
+            _outbox = outbox;
         }
 
         /// <summary>
@@ -17,7 +17,7 @@ namespace SmsGateway
         public string Send(string phone, string content)
         {
             var receipt = Guid.NewGuid().ToString("N");
-            File.AppendAllText(outbox, $"{DateTime.Now:O}\t{receipt}\t{phone}\t{content}{Environment.NewLine}");
+            File.AppendAllText(_outbox, $"{DateTime.Now:O}\t{receipt}\t{phone}\t{content}{Environment.NewLine}");
             return receipt;
         }
     }

@@ -14,6 +14,9 @@ namespace Tiger.Api.DbCache
 
         public static SysParamCache SysParam { get; private set; } = new SysParamCache();
 
+        /// <summary>
+        /// 清空缓存，下次使用时重新加载
+        /// </summary>
         public static void Reset()
         {
             CodeRule = new CodeRuleCache();
@@ -26,10 +29,10 @@ namespace Tiger.Api.DbCache
     /// </summary>
     public class CodeRuleCache
     {
-        private static readonly object generating = new object();
-        private List<BAS_CODE_RULE> rules;
+        private static readonly object _generating = new object();
+        private List<BAS_CODE_RULE> _rules;
 
-        public List<BAS_CODE_RULE> Rules => rules ??= new Biz.Repository<BAS_CODE_RULE>().Query(null, null);
+        public List<BAS_CODE_RULE> Rules => _rules ??= new Biz.Repository<BAS_CODE_RULE>().Query(null, null);
 
         public BAS_CODE_RULE this[string code] => Rules.FirstOrDefault(r => r.RULE_CODE == code);
 
@@ -46,7 +49,7 @@ namespace Tiger.Api.DbCache
         /// </summary>
         public Result Generate(string ruleCode, string[] args)
         {
-            lock (generating)
+            lock (_generating)
             {
                 return Cache.CodeRule.Next(ruleCode, args, true);
             }
@@ -97,11 +100,11 @@ namespace Tiger.Api.DbCache
     /// </summary>
     public class SysParamCache
     {
-        private List<SYS_PARAM> parameters;
-        private List<SYS_PARAMGROUP> groups;
+        private List<SYS_PARAM> _parameters;
+        private List<SYS_PARAMGROUP> _groups;
 
-        public SYS_PARAM this[string code] => (parameters ??= new Biz.Repository<SYS_PARAM>().Query(null, null)).FirstOrDefault(p => p.PARAM_CODE == code);
+        public SYS_PARAM this[string code] => (_parameters ??= new Biz.Repository<SYS_PARAM>().Query(null, null)).FirstOrDefault(p => p.PARAM_CODE == code);
 
-        public List<SYS_PARAMGROUP> Groups => groups ??= new Biz.Repository<SYS_PARAMGROUP>().Query(null, null);
+        public List<SYS_PARAMGROUP> Groups => _groups ??= new Biz.Repository<SYS_PARAMGROUP>().Query(null, null);
     }
 }

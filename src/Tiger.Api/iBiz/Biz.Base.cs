@@ -28,25 +28,85 @@ namespace Tiger.Api.iBiz
                 return new Result { Data = records };
             }
 
-            public static async Task<Result> AddAsync(object entity, bool isAsync) => Write(entity, Db.Insert);
+            /// <summary>
+            /// 新增一条
+            /// </summary>
+            public static async Task<Result> AddAsync(object entity, bool isAsync)
+            {
+                return Write(entity, Db.Insert);
+            }
 
-            public static async Task<Result> AddListAsync(object entities, bool isAsync) => Write(entities, Db.Insert);
+            /// <summary>
+            /// 批量新增
+            /// </summary>
+            public static async Task<Result> AddListAsync(object entities, bool isAsync)
+            {
+                return Write(entities, Db.Insert);
+            }
 
-            public static async Task<ApiAction> CreateAsync(object entity, bool isAsync) => Respond(Write(entity, Db.Insert));
+            /// <summary>
+            /// 新增一条，答请求的响应
+            /// </summary>
+            public static async Task<ApiAction> CreateAsync(object entity, bool isAsync)
+            {
+                return Respond(Write(entity, Db.Insert));
+            }
 
-            public static async Task<ApiAction> BatchCreateAsync(object entities, bool isAsync) => Respond(Write(entities, Db.Insert));
+            /// <summary>
+            /// 批量新增，答请求的响应
+            /// </summary>
+            public static async Task<ApiAction> BatchCreateAsync(object entities, bool isAsync)
+            {
+                return Respond(Write(entities, Db.Insert));
+            }
 
-            public static async Task<Result> UpdateAsync(object entity, bool isAsync) => Write(entity, Db.Update);
+            /// <summary>
+            /// 按主键更新一条
+            /// </summary>
+            public static async Task<Result> UpdateAsync(object entity, bool isAsync)
+            {
+                return Write(entity, Db.Update);
+            }
 
-            public static async Task<ApiAction> BatchUpdateAsync(object entities, bool isAsync) => Respond(Write(entities, Db.Update));
+            /// <summary>
+            /// 按主键批量更新，答请求的响应
+            /// </summary>
+            public static async Task<ApiAction> BatchUpdateAsync(object entities, bool isAsync)
+            {
+                return Respond(Write(entities, Db.Update));
+            }
 
-            public static async Task<Result> SaveAsync(object entity, bool isAsync) => Write(entity, Db.Save);
+            /// <summary>
+            /// 新增或按主键更新一条
+            /// </summary>
+            public static async Task<Result> SaveAsync(object entity, bool isAsync)
+            {
+                return Write(entity, Db.Save);
+            }
 
-            public static async Task<Result> SaveListAsync(object entities, bool isAsync) => Write(entities, Db.Save);
+            /// <summary>
+            /// 批量新增或按主键更新
+            /// </summary>
+            public static async Task<Result> SaveListAsync(object entities, bool isAsync)
+            {
+                return Write(entities, Db.Save);
+            }
 
-            public static async Task<ApiAction> SaveAsync(object entity, object data, bool isAsync) => Respond(Write(data, Db.Save));
+            /// <summary>
+            /// 保存 Data 中的记录，答请求的响应
+            /// </summary>
+            public static async Task<ApiAction> SaveAsync(object entity, object data, bool isAsync)
+            {
+                return Respond(Write(data, Db.Save));
+            }
 
-            public static async Task<Result> DeleteAsync(object entities, bool isAsync) => Write(entities, Db.DeleteRecord);
+            /// <summary>
+            /// 删除所给记录
+            /// </summary>
+            public static async Task<Result> DeleteAsync(object entities, bool isAsync)
+            {
+                return Write(entities, Db.DeleteRecord);
+            }
 
             /// <summary>
             /// 按主键删除当前表的记录
@@ -74,33 +134,117 @@ namespace Tiger.Api.iBiz
                 return Respond(new Result { Data = Db.Each(result.Data).FirstOrDefault() });
             }
 
-            public static async Task<Result> QueryAsync(object filter, bool isAsync, bool needInclude) => Find(null, filter, null, needInclude);
+            /// <summary>
+            /// 按过滤条件查询
+            /// </summary>
+            public static async Task<Result> QueryAsync(object filter, bool isAsync, bool needInclude)
+            {
+                return Find(null, filter, null, needInclude);
+            }
 
-            public static async Task<Result> QueryAsync(object entity, object filter, bool isAsync, bool needInclude) => Find(entity, filter, null, needInclude);
+            /// <summary>
+            /// 按实体和过滤条件查询
+            /// </summary>
+            public static async Task<Result> QueryAsync(object entity, object filter, bool isAsync, bool needInclude)
+            {
+                return Find(entity, filter, null, needInclude);
+            }
 
-            public static async Task<Result> QueryByAuthAsync(object filter, AuthOption option, bool isAsync, bool needInclude) => Find(null, filter, option, needInclude);
+            /// <summary>
+            /// 登录有效时按过滤条件查询
+            /// </summary>
+            public static async Task<Result> QueryByAuthAsync(object filter, AuthOption option, bool isAsync, bool needInclude)
+            {
+                return Find(null, filter, option, needInclude);
+            }
 
-            public static async Task<Result> QueryByAuthAsync(object entity, object filter, AuthOption option, bool isAsync, bool needInclude) => Find(entity, filter, option, needInclude);
+            /// <summary>
+            /// 登录有效时按实体和过滤条件查询
+            /// </summary>
+            public static async Task<Result> QueryByAuthAsync(object entity, object filter, AuthOption option, bool isAsync, bool needInclude)
+            {
+                return Find(entity, filter, option, needInclude);
+            }
 
-            public static async Task<Result> QueryPageAsync(object filter, bool isAsync, bool needInclude) => Find(null, filter, null, needInclude);
+            /// <summary>
+            /// 按过滤条件分页查询
+            /// </summary>
+            public static async Task<Result> QueryPageAsync(object filter, bool isAsync, bool needInclude)
+            {
+                return Find(null, filter, null, needInclude);
+            }
 
-            public static async Task<Result> QueryByAuthPageAsync(object filter, AuthOption option, bool isAsync, bool needInclude) => Find(null, filter, option, needInclude);
+            /// <summary>
+            /// 登录有效时按过滤条件分页查询
+            /// </summary>
+            public static async Task<Result> QueryByAuthPageAsync(object filter, AuthOption option, bool isAsync, bool needInclude)
+            {
+                return Find(null, filter, option, needInclude);
+            }
 
-            public static async Task<ApiAction> QueryPageAsync(object entity, object filter, bool isAsync) => Respond(Find(entity, filter));
+            /// <summary>
+            /// 分页查询，答请求的响应
+            /// </summary>
+            public static async Task<ApiAction> QueryPageAsync(object entity, object filter, bool isAsync)
+            {
+                return Respond(Find(entity, filter));
+            }
 
-            public static async Task<Result> QuerySqlAsync(object entity, object filter, bool isAsync, bool needInclude) => Find(entity, filter, null, needInclude);
+            /// <summary>
+            /// 按实体和 where 条件或整条 SQL 查询
+            /// </summary>
+            public static async Task<Result> QuerySqlAsync(object entity, object filter, bool isAsync, bool needInclude)
+            {
+                return Find(entity, filter, null, needInclude);
+            }
 
-            public static async Task<Result> QuerySqlAsync(object filter, bool isAsync, bool needInclude) => Find(null, filter, null, needInclude);
+            /// <summary>
+            /// 按 where 条件或整条 SQL 查询
+            /// </summary>
+            public static async Task<Result> QuerySqlAsync(object filter, bool isAsync, bool needInclude)
+            {
+                return Find(null, filter, null, needInclude);
+            }
 
-            public static async Task<Result> QuerySqlWithTokenValidationAsync(object filter, AuthOption option, bool isAsync, bool needInclude) => Find(null, filter, option, needInclude);
+            /// <summary>
+            /// 登录有效时按 where 条件或整条 SQL 查询
+            /// </summary>
+            public static async Task<Result> QuerySqlWithTokenValidationAsync(object filter, AuthOption option, bool isAsync, bool needInclude)
+            {
+                return Find(null, filter, option, needInclude);
+            }
 
-            public static async Task<Result> CountAsync(object entity, object filter, bool isAsync) => Total(Find(entity, filter), false);
+            /// <summary>
+            /// 符合条件的条数
+            /// </summary>
+            public static async Task<Result> CountAsync(object entity, object filter, bool isAsync)
+            {
+                return Total(Find(entity, filter), false);
+            }
 
-            public static async Task<Result> CountByAuthAsync(object entity, object filter, AuthOption option, bool isAsync) => Total(Find(entity, filter, option), false);
+            /// <summary>
+            /// 登录有效时符合条件的条数
+            /// </summary>
+            public static async Task<Result> CountByAuthAsync(object entity, object filter, AuthOption option, bool isAsync)
+            {
+                return Total(Find(entity, filter, option), false);
+            }
 
-            public static async Task<Result> IsExistAsync(object entity, object filter, bool isAsync) => Total(Find(entity, filter), true);
+            /// <summary>
+            /// 是否有符合条件的记录
+            /// </summary>
+            public static async Task<Result> IsExistAsync(object entity, object filter, bool isAsync)
+            {
+                return Total(Find(entity, filter), true);
+            }
 
-            public static async Task<Result> IsExistByAuthAsync(object entity, object filter, AuthOption option, bool isAsync) => Total(Find(entity, filter, option), true);
+            /// <summary>
+            /// 登录有效时是否有符合条件的记录
+            /// </summary>
+            public static async Task<Result> IsExistByAuthAsync(object entity, object filter, AuthOption option, bool isAsync)
+            {
+                return Total(Find(entity, filter, option), true);
+            }
 
             /// <summary>
             /// 把 Where 下的记录写为上传目录中的 .xlsx，答其下载地址

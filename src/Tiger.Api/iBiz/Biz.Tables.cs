@@ -11,18 +11,30 @@ namespace Tiger.Api.iBiz
         /// </summary>
         public class TableBiz<T> where T : TableEntity
         {
+            /// <summary>
+            /// 按 id 删除
+            /// </summary>
             public static async Task<ApiAction> DeleteAsync(int[] ids, bool isAsync)
             {
                 var query = Db.KeysQuery(typeof(T), ids.Select(i => i.ToString()).ToArray());
                 return ApiAction.Current.GetResponse(Db.Run(tx => Db.Delete(tx, typeof(T).Name, query.Where, query.SqlParameters)));
             }
 
+            /// <summary>
+            /// 按 id 批量更新
+            /// </summary>
             public static async Task<ApiAction> BatchUpdateAsync(List<JObject> list, bool isAsync)
             {
                 return ApiAction.Current.GetResponse(Db.Write(list.ConvertAll(r => (object)r.ToObject<T>()), null, Db.Update));
             }
 
-            public static Task<ApiAction> UpdateAsync(JObject model, bool isAsync) => BatchUpdateAsync(new List<JObject> { model }, isAsync);
+            /// <summary>
+            /// 按 id 更新一条
+            /// </summary>
+            public static Task<ApiAction> UpdateAsync(JObject model, bool isAsync)
+            {
+                return BatchUpdateAsync(new List<JObject> { model }, isAsync);
+            }
         }
 
         public class Employee : TableBiz<Model.Employee> { }
@@ -61,6 +73,9 @@ namespace Tiger.Api.iBiz
         {
             public class MaterialArrivalIBusiness
             {
+                /// <summary>
+                /// 物料到货业务
+                /// </summary>
                 public static MaterialArrivalIBusiness GetIBusiness()
                 {
                     return new MaterialArrivalIBusiness();

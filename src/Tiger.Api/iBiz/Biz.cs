@@ -65,6 +65,9 @@ namespace Tiger.Api.iBiz
             public static IEnumerable<Type> Tables => BaseDBConfig.Models.Where(t => !t.IsAbstract && !t.Name.EndsWith("Input")
                 && (t.GetProperty("ID") ?? t.GetProperty("id")) != null);
 
+            /// <summary>
+            /// 为每个记录类建表
+            /// </summary>
             public static void CreateTables()
             {
                 Run(tx =>
@@ -118,11 +121,17 @@ namespace Tiger.Api.iBiz
                 return type.IsValueType || type == typeof(string);
             }
 
+            /// <summary>
+            /// 记录的主键列名
+            /// </summary>
             public static string KeyOf(JObject row)
             {
                 return row.ContainsKey("id") ? "id" : "ID";
             }
 
+            /// <summary>
+            /// 记录所在的表
+            /// </summary>
             public static string TableOf(object record, string entity)
             {
                 return record is JToken ? entity : record.GetType().Name;
@@ -137,11 +146,17 @@ namespace Tiger.Api.iBiz
                     ? list.Cast<object>().ToList() : new List<object> { records };
             }
 
+            /// <summary>
+            /// 在一个事务中逐条写入，答写入的记录
+            /// </summary>
             public static List<object> Write(List<object> records, string entity, Func<SqliteTransaction, string, object, object> write)
             {
                 return Run(tx => records.Select(r => write(tx, TableOf(r, entity), r)).ToList());
             }
 
+            /// <summary>
+            /// 记录的列值
+            /// </summary>
             public static Dictionary<string, object> Values(JObject row)
             {
                 return row.Properties().ToDictionary(p => p.Name, p => ((JValue)p.Value).Value);
@@ -216,11 +231,17 @@ namespace Tiger.Api.iBiz
                 return record;
             }
 
+            /// <summary>
+            /// 按 where 条件删除，答删除条数
+            /// </summary>
             public static int Delete(SqliteTransaction tx, string table, string where, object parameters)
             {
                 return tx.Connection.Execute($"DELETE FROM {table}{Where(where)}", parameters, tx);
             }
 
+            /// <summary>
+            /// 按 where 条件读出各行
+            /// </summary>
             public static List<JObject> Rows(SqliteTransaction tx, string table, string where, object parameters)
             {
                 return Query(tx, $"SELECT * FROM {table}{Where(where)}", parameters);
@@ -269,6 +290,9 @@ namespace Tiger.Api.iBiz
                 return $"SELECT {(string.IsNullOrEmpty(query.SelectColumns) ? "*" : query.SelectColumns)} FROM {from}{Where(query.Where)}";
             }
 
+            /// <summary>
+            /// 查询的总条数
+            /// </summary>
             public static int Count(QueryEntity query)
             {
                 return Run(tx => Count(tx, query));
@@ -325,21 +349,33 @@ namespace Tiger.Api.iBiz
         /// </summary>
         public class Repository<T> where T : class
         {
+            /// <summary>
+            /// 按 where 条件查询
+            /// </summary>
             public List<T> Query(string where, object parameters)
             {
                 return Db.Run(tx => Query(tx, where, parameters));
             }
 
+            /// <summary>
+            /// 在事务中按 where 条件查询
+            /// </summary>
             public List<T> Query(SqliteTransaction tx, string where, object parameters)
             {
                 return Db.Rows(tx, typeof(T).Name, where, parameters).ConvertAll(r => r.ToObject<T>());
             }
 
+            /// <summary>
+            /// 在事务中新增或按主键更新
+            /// </summary>
             public T Save(SqliteTransaction tx, T record)
             {
                 return (T)Db.Save(tx, typeof(T).Name, record);
             }
 
+            /// <summary>
+            /// 在事务中按 where 条件删除
+            /// </summary>
             public int Delete(SqliteTransaction tx, string where, object parameters)
             {
                 return Db.Delete(tx, typeof(T).Name, where, parameters);

@@ -15,21 +15,33 @@ namespace Tiger.Api.iBiz
         /// </summary>
         public class Business
         {
+            /// <summary>
+            /// 新增一条
+            /// </summary>
             public async Task<ApiAction> AddAsync(ApiAction action, object record, params object[] parameters)
             {
                 return action.GetResponse(Db.Write(new List<object> { record }, action.Entity, Db.Insert)[0]);
             }
 
+            /// <summary>
+            /// 批量新增
+            /// </summary>
             public async Task<ApiAction> AddListAsync(ApiAction action, List<object> list, params object[] parameters)
             {
                 return action.GetResponse(Db.Write(list, action.Entity, Db.Insert));
             }
 
+            /// <summary>
+            /// 按主键更新一条
+            /// </summary>
             public async Task<ApiAction> UpdateAsync(ApiAction action, object record, params object[] parameters)
             {
                 return action.GetResponse(Db.Write(new List<object> { record }, action.Entity, Db.Update)[0]);
             }
 
+            /// <summary>
+            /// 按主键批量更新
+            /// </summary>
             public async Task<ApiAction> UpdateListAsync(ApiAction action, List<object> list, params object[] parameters)
             {
                 return action.GetResponse(Db.Write(list, action.Entity, Db.Update));
@@ -51,6 +63,9 @@ namespace Tiger.Api.iBiz
                     : new List<QueryEntity> { where as QueryEntity ?? (where as string).ToQueryEntity() };
             }
 
+            /// <summary>
+            /// 删除库存单据并从 WMS_INVENTORY 扣回数量
+            /// </summary>
             public async Task<ApiAction> DeleteInventory_I(ApiAction action, Type entityType, object where, object[] parameters, string[] keys = null)
             {
                 return await DeleteInventory_M(action, entityType, where, parameters, null, new Repository<WMS_INVENTORY>(), keys);
@@ -102,14 +117,29 @@ namespace Tiger.Api.iBiz
                 return new ApiAction();
             }
 
+            /// <summary>
+            /// 分页查询
+            /// </summary>
             public async Task<ApiAction> QueryPageAsync(ApiActionExt action, QueryEntity query)
             {
                 return action.GetResponse(Db.Select(query));
             }
 
-            public Task<ApiAction> QuerySQLAsync(ApiActionExt action, QueryEntity query) => QueryPageAsync(action, query);
+            /// <summary>
+            /// 按 where 条件或整条 SQL 查询
+            /// </summary>
+            public Task<ApiAction> QuerySQLAsync(ApiActionExt action, QueryEntity query)
+            {
+                return QueryPageAsync(action, query);
+            }
 
-            public Task<ApiAction> QuerySQLPageAsync(ApiActionExt action, QueryEntity query) => QueryPageAsync(action, query);
+            /// <summary>
+            /// 按 where 条件或整条 SQL 分页查询
+            /// </summary>
+            public Task<ApiAction> QuerySQLPageAsync(ApiActionExt action, QueryEntity query)
+            {
+                return QueryPageAsync(action, query);
+            }
 
             /// <summary>
             /// BAS_CUSTOM_QUERY 中该 BizCode 的 SQL，按 Data 的 Where 过滤
@@ -124,23 +154,41 @@ namespace Tiger.Api.iBiz
                 return action.GetResponse(Db.Select(query.ToQueryEntityByContext()));
             }
 
-            public Task<ApiAction> QueryCustomPageAsync(ApiActionExt action, string bizCode) => QueryCustomAsync(action, bizCode);
+            /// <summary>
+            /// 自定义查询分页
+            /// </summary>
+            public Task<ApiAction> QueryCustomPageAsync(ApiActionExt action, string bizCode)
+            {
+                return QueryCustomAsync(action, bizCode);
+            }
 
+            /// <summary>
+            /// 符合条件的条数
+            /// </summary>
             public async Task<Result> QueryCountAsync(Type entityType, QueryEntity query, object[] parameters)
             {
                 return new Result { Data = Db.Count(query) };
             }
 
+            /// <summary>
+            /// 执行 SQL 命令，答影响行数
+            /// </summary>
             public async Task<int> ExecuteSqlCommandAsync(string sql, bool isAsync)
             {
                 return Db.Run(tx => tx.Connection.Execute(sql, null, tx));
             }
 
+            /// <summary>
+            /// 从上传的 Excel 导入
+            /// </summary>
             public Task<ApiAction> ImportExcel(string entity, ImportInput input, string bizCode, object[] parameters)
             {
                 return DI.Resolve<IImportExcel>().Import(entity, input);
             }
 
+            /// <summary>
+            /// 逐行验证导入数据
+            /// </summary>
             public Task<ApiAction> ValidateTableImport(string entity, ImportValidateInput input, string bizCode, object[] parameters)
             {
                 return DI.Resolve<IImportExcel>().ValidateTableImport(entity, input);

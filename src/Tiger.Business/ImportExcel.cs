@@ -23,7 +23,7 @@ namespace Tiger.Business
         /// </summary>
         private static List<JObject> ReadFile(string fileName)
         {
-            return MiniExcel.Query(Path.Combine(Biz.BizConfig.UploadFolder, fileName), useHeaderRow: true).Select(r => JObject.FromObject((object)r)).ToList();
+            return MiniExcel.Query(Biz.BizConfig.UploadPath(fileName), useHeaderRow: true).Select(r => JObject.FromObject((object)r)).ToList();
         }
 
         private static ApiAction Insert(object entity, List<JObject> rows)

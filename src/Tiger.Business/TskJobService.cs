@@ -42,15 +42,27 @@ namespace Tiger.Business
         {
             Stop(_timers, job.ID);
             var period = TimeSpan.FromSeconds(job.PERIOD);
-            _timers[job.ID] = new Timer(_ => Execute(job.ID), null, period, period);
+            _timers[job.ID] = new Timer(_ =>
+            {
+                try
+                {
+                    Execute(job.ID);
+                }
+                catch (Exception ex)
+                {
+                    new ApiAction().CatchExceptionWithLog(ex);
+                }
+            }, null, period, period);
         }
 
-        private static void Stop(ConcurrentDictionary<string, Timer> jobs, string key)
+        private static bool Stop(ConcurrentDictionary<string, Timer> jobs, string key)
         {
             if (jobs.TryRemove(key ?? "", out var timer))
             {
                 timer.Dispose();
+                return true;
             }
+            return false;
         }
 
         /// <summary>
@@ -84,9 +96,17 @@ namespace Tiger.Business
             }
         }
 
-        private static void SetStatus(string id, int status)
+        private static int SetStatus(string id, int status)
         {
-            Biz.Db.Run(tx => tx.Connection.Execute("UPDATE TSK_JOB SET STATUS = @status WHERE ID = @id", new { status, id }, tx));
+            return Biz.Db.Run(tx => tx.Connection.Execute("UPDATE TSK_JOB SET STATUS = @status WHERE ID = @id", new { status, id }, tx));
+        }
+
+        /// <summary>
+        /// 有改动的任务为成功，否则答任务不存在
+        /// </summary>
+        private static ApiAction Done(string id, bool found)
+        {
+            return found ? new ApiAction() : new ApiAction($"任务 {id} 不存在", false);
         }
 
         /// <summary>
@@ -128,28 +148,30 @@ namespace Tiger.Business
         /// <summary>
         /// 开始任务
         /// </summary>
-        public void StartJob(string id)
+        public ApiAction StartJob(string id)
         {
-            SetStatus(id, 1);
+            var found = SetStatus(id, 1) > 0;
             Jobs("ID = @id", new { id }).ForEach(Schedule);
+            return Done(id, found);
         }
 
         /// <summary>
         /// 暂停任务
         /// </summary>
-        public void PauseJob(string id)
+        public ApiAction PauseJob(string id)
         {
-            SetStatus(id, 0);
+            var found = SetStatus(id, 0) > 0;
             Stop(_timers, id);
+            return Done(id, found);
         }
 
         /// <summary>
         /// 删除任务
         /// </summary>
-        public void RemoveJob(string id)
+        public ApiAction RemoveJob(string id)
         {
             Stop(_timers, id);
-            Biz.Db.Run(tx => Biz.Db.Delete(tx, nameof(TSK_JOB), "ID = @id", new { id }));
+            return Done(id, Biz.Db.Run(tx => Biz.Db.Delete(tx, nameof(TSK_JOB), "ID = @id", new { id })) > 0);
         }
 
         /// <summary>
@@ -191,9 +213,9 @@ namespace Tiger.Business
         /// <summary>
         /// 删除内存中的任务
         /// </summary>
-        public void RemovefJob(string name)
+        public ApiAction RemovefJob(string name)
         {
-            Stop(_fluentJobs, name);
+            return Done(name, Stop(_fluentJobs, name));
         }
 
         /// <summary>

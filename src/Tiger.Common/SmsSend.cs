@@ -35,12 +35,13 @@ namespace Tiger.Common.People
         {
             var gateway = new SmsGatewayClient(Path.Combine(Biz.BizConfig.Configuration["UploadAddress"] ?? "", "sms-outbox.txt"));
             var queue = new Biz.Repository<SMS_SEND>();
-            Biz.Db.Run(tx => queue.Query(tx, "STATUS = 0", null).Select(sms =>
+            // 每条发出后即在自己的事务中记下，中途出错时已发的不会再发
+            queue.Query("STATUS = 0", null).ForEach(sms =>
             {
                 sms.RECEIPT = gateway.Send(sms.PHONE, sms.CONTENT);
                 sms.STATUS = 1;
-                return queue.Save(tx, sms);
-            }).ToList());
+                Biz.Db.Run(tx => queue.Save(tx, sms));
+            });
         }
     }
 }

@@ -36,6 +36,8 @@ namespace Tiger.Api.Tests
             await api.Post("Base/FinishTheAOPOperationList", new { Entity = "SYS_ORG", Data = new[] { new { ID = "S1", ORG_CODE = "S1b" }, new { ID = "S2", ORG_CODE = "S2" } } });
             await api.Post("Base/AddAfterDeleteAsync", new { Entity = "SYS_ORG", Data = new { ID = "S2", ORG_CODE = "S2b" } });
             Assert.Equal(2, await Total("ORG_CODE IN ('S1b', 'S2b')"));
+            var employee = await api.Post("Base/AddAfterDeleteAsync", new { Entity = "Employee", Data = new { id = 0, name = "e" } });
+            Assert.True((int)employee["Data"]["id"] > 0);
         }
 
         [Fact]

@@ -32,6 +32,12 @@ namespace Tiger.Api.Tests
             Assert.Contains("M2", (string)refused["Message"]);
             Assert.Equal(1, await Stock("M2"));
             Assert.Equal(1, await Count("WMS_INVENTORY_DOC"));
+
+            await api.Post("Base/AddList", new { Entity = "WMS_INVENTORY", Data = new[] { new { MATERIAL_CODE = "M3", QTY = 4 }, new { MATERIAL_CODE = "M3", QTY = 4 } } });
+            await api.Post("Base/Add", new { Entity = "WMS_INVENTORY_DOC", Data = new { ID = "d4", MATERIAL_CODE = "M3", QTY = 6 } });
+            await api.Post("Base/Delete", new { Entity = "WMS_INVENTORY_DOC", ActionName = "DeleteInventory_M", Data = "ID = 'd4'" });
+            var m3 = await api.Post("Base/Query", new { Entity = "WMS_INVENTORY", Data = "MATERIAL_CODE = 'M3'" });
+            Assert.Equal(2, m3["Data"].Sum(r => (decimal)r["QTY"]));
         }
 
         [Fact]
@@ -46,6 +52,10 @@ namespace Tiger.Api.Tests
             Assert.Equal(5, (decimal)located["Data"][0]["QTY"]);
             Assert.Equal(2, await Count("WMS_TASK"));
             Assert.Equal(1, await Count("SYS_MESSAGE"));
+            await api.Post("Base/UpdateList", new { Entity = "MATERIAL_ARRIVAL", BizCode = "MTERIALARRIVAL_MESSAGE", Data = arrival["Data"] });
+            located = await api.Post("Base/Query", new { Entity = "WMS_LOCATION_INVENTORY", Data = "LOCATION_CODE = 'L1' AND MATERIAL_CODE = 'M1'" });
+            Assert.Equal(5, (decimal)located["Data"][0]["QTY"]);
+            Assert.Equal(2, await Count("WMS_TASK"));
 
             await api.Post("Base/Delete", new { Entity = "MATERIAL_ARRIVAL", BizCode = "MATERIAL_ARRIVAL_INBOUND", Data = "a1" });
             Assert.Equal(0, await Count("WMS_TASK") + await Count("MATERIAL_ARRIVAL_DETAIL") + await Count("MATERIAL_ARRIVAL"));

@@ -47,6 +47,10 @@ namespace Tiger.Api.Tests
             Assert.Equal(paused, (int)(await Job(id))["Job"]["RUN_COUNT"]);
             await api.Post("Tsk/RemoveJob", new { Data = id });
             Assert.Equal(JTokenType.Null, (await Job(id)).Type);
+            foreach (var gone in new[] { "StartJob", "PauseJob", "RemoveJob" })
+            {
+                Assert.False((bool)(await api.Post("Tsk/" + gone, new { Data = id }))["Success"]);
+            }
             Assert.DoesNotContain((await api.Post("Tsk/GetJobs", new { }))["Data"], j => (string)j["Job"]["ID"] == id);
         }
 
@@ -61,7 +65,8 @@ namespace Tiger.Api.Tests
 
             await api.Post("Tsk/AddTskJob", new { Data = new { JOB_NAME = "fluent", JOB_SQL = "INSERT INTO TICK VALUES (3)", PERIOD = 1 } });
             await Until(async () => await Ticks(3), n => (int)n > 0);
-            await api.Post("Tsk/RemoveTskJob", new { Data = "fluent" });
+            Assert.True((bool)(await api.Post("Tsk/RemoveTskJob", new { Data = "fluent" }))["Success"]);
+            Assert.False((bool)(await api.Post("Tsk/RemoveTskJob", new { Data = "fluent" }))["Success"]);
             await Task.Delay(300);
             var count = await Ticks(3);
             await Task.Delay(1300);
@@ -110,6 +115,7 @@ namespace Tiger.Api.Tests
         {
             var added = await api.Post("Tsk/AddJob", new { Data = new { JOB_NAME = "x", JOB_SQL = "SELECT 1", PERIOD = 1 } });
             Assert.Equal("任务未启用", (string)added["Message"]);
+            Assert.Equal("任务未启用", (string)(await api.Post("Tsk/StartJob", new { Data = "x" }))["Message"]);
         }
     }
 }

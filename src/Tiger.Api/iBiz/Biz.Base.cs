@@ -254,7 +254,7 @@ namespace Tiger.Api.iBiz
                 var result = Find(entity, input?.Where);
                 var fileName = input?.FileName ?? $"{Current.Entity}_{DateTime.Now:yyyyMMddHHmmss}.xlsx";
                 var rows = Db.Each(result.Data).Select(r => Db.Values(Db.Row(r))).ToList();
-                MiniExcel.SaveAs(Path.Combine(BizConfig.UploadFolder, fileName), rows, overwriteFile: true);
+                MiniExcel.SaveAs(BizConfig.UploadPath(fileName), rows, overwriteFile: true);
                 return Respond(new Result { Data = BizConfig.Link(fileName), TotalCount = rows.Count });
             }
 
@@ -263,15 +263,15 @@ namespace Tiger.Api.iBiz
             /// </summary>
             public static async Task<ApiAction> UploadAsync(IFormFileCollection files, object entity, UploadInput input, bool isAsync)
             {
-                var folder = Directory.CreateDirectory(Path.Combine(BizConfig.UploadFolder, input?.Folder ?? "")).FullName;
+                var folder = Directory.CreateDirectory(BizConfig.UploadPath(input?.Folder ?? "")).FullName;
                 var links = new List<string>();
                 foreach (var file in files)
                 {
-                    using (var stream = File.Create(Path.Combine(folder, file.FileName)))
+                    using (var stream = File.Create(Path.Combine(folder, Path.GetFileName(file.FileName))))
                     {
                         await file.CopyToAsync(stream);
                     }
-                    links.Add(BizConfig.Link(input?.Folder, file.FileName));
+                    links.Add(BizConfig.Link(input?.Folder, Path.GetFileName(file.FileName)));
                 }
                 return Respond(new Result { Data = links });
             }

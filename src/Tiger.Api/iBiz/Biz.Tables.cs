@@ -97,11 +97,19 @@ namespace Tiger.Api.iBiz
                             {
                                 detail.MATERIAL_ARRIVAL_ID = arrival.ID;
                                 Db.Save(tx, nameof(MATERIAL_ARRIVAL_DETAIL), detail);
+                                // 已入库的明细：先按它的任务把原数量从库位库存退回
+                                var task = tasks.Query(tx, "SOURCE_ID = @ID", detail).FirstOrDefault();
+                                var stored = task == null ? null : locationInventory.Query(tx, "LOCATION_CODE = @LOCATION_CODE AND MATERIAL_CODE = @MATERIAL_CODE", task).FirstOrDefault();
+                                if (stored != null)
+                                {
+                                    stored.QTY -= task.QTY;
+                                    locationInventory.Save(tx, stored);
+                                }
                                 var stock = locationInventory.Query(tx, "LOCATION_CODE = @LOCATION_CODE AND MATERIAL_CODE = @MATERIAL_CODE", detail).FirstOrDefault()
                                     ?? new WMS_LOCATION_INVENTORY { LOCATION_CODE = detail.LOCATION_CODE, MATERIAL_CODE = detail.MATERIAL_CODE };
                                 stock.QTY += detail.QTY;
                                 locationInventory.Save(tx, stock);
-                                tasks.Save(tx, new WMS_TASK { SOURCE_ID = detail.ID, MATERIAL_CODE = detail.MATERIAL_CODE, LOCATION_CODE = detail.LOCATION_CODE, QTY = detail.QTY });
+                                tasks.Save(tx, new WMS_TASK { ID = task?.ID, SOURCE_ID = detail.ID, MATERIAL_CODE = detail.MATERIAL_CODE, LOCATION_CODE = detail.LOCATION_CODE, QTY = detail.QTY });
                             }
                             messages.Save(tx, new SYS_MESSAGE { TITLE = "物料到货", CONTENT = $"到货单 {arrival.ARRIVAL_NO} 已入库", CREATE_TIME = DateTime.Now });
                         }

@@ -46,6 +46,19 @@ namespace Tiger.Api.iBiz
             public static string UploadFolder => Path.GetFullPath(Path.Combine(Configuration["UploadAddress"] ?? "", "upload"));
 
             /// <summary>
+            /// 上传目录中的路径，出了上传目录则拒绝
+            /// </summary>
+            public static string UploadPath(params string[] parts)
+            {
+                var path = Path.GetFullPath(Path.Combine(parts.Prepend(UploadFolder).ToArray()));
+                if (path != UploadFolder && !path.StartsWith(UploadFolder + Path.DirectorySeparatorChar))
+                {
+                    throw new Exception($"{Path.Combine(parts)} 不在上传目录中");
+                }
+                return path;
+            }
+
+            /// <summary>
             /// 上传目录中文件的下载地址
             /// </summary>
             public static string Link(params string[] parts)
@@ -178,7 +191,7 @@ namespace Tiger.Api.iBiz
                 }
                 var values = Values(row);
                 tx.Connection.Execute($"INSERT INTO {table} ({string.Join(", ", values.Keys)}) VALUES ({string.Join(", ", values.Keys.Select(k => "@" + k))})", values, tx);
-                if (!row.ContainsKey("ID") && !row.ContainsKey("id") && record.GetType().GetProperty("id") != null)
+                if (!row.ContainsKey("ID") && !row.ContainsKey("id") && (record is JObject ? BaseDBConfig.GetEntityType(table, null) : record.GetType())?.GetProperty("id") != null)
                 {
                     row["id"] = tx.Connection.ExecuteScalar<long>("SELECT last_insert_rowid()", null, tx);
                 }

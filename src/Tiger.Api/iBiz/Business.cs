@@ -90,9 +90,14 @@ namespace Tiger.Api.iBiz
                     }
                     foreach (var row in rows)
                     {
-                        foreach (var stock in inventoryRepository.Query(tx, "MATERIAL_CODE = @code", new { code = (string)row["MATERIAL_CODE"] }))
+                        var stocks = inventoryRepository.Query(tx, "MATERIAL_CODE = @code", new { code = (string)row["MATERIAL_CODE"] });
+                        var left = (decimal)row["QTY"];
+                        foreach (var stock in stocks)
                         {
-                            stock.QTY -= (decimal)row["QTY"];
+                            // 逐条扣到零，余下的记在最后一条
+                            var take = stock == stocks.Last() ? left : Math.Min(left, Math.Max(stock.QTY, 0));
+                            stock.QTY -= take;
+                            left -= take;
                             inventoryRepository.Save(tx, stock);
                         }
                     }

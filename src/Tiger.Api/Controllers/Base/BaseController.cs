@@ -733,14 +733,14 @@ namespace Tiger.Api.Controllers.Base
             else
                 folderName = "upload";
 
-            var path = Path.Combine(BizConfig.Configuration["UploadAddress"] ?? "", folderName, file.FileName);
+            var path = Path.Combine(BizConfig.Configuration["UploadAddress"] ?? "", folderName, Path.GetFileName(file.FileName));
             using (var stream = new FileStream(path, FileMode.Create))
             {
                 await file.CopyToAsync(stream);
             }
             var downFolderName = !(entityName == "BAS_LABEL_TEMP" || entityName == "BAS_LABEL_VAR") ? "" : "/Template";
             return Ok(new { fileName = file.FileName, contentType = file.ContentType, length = file.Length, path 
-                = BizConfig.Configuration["DownloadAddress"]+ downFolderName + "/" + file.FileName });
+                = BizConfig.Configuration["DownloadAddress"]+ downFolderName + "/" + Path.GetFileName(file.FileName) });
         }
         #endregion
 

@@ -69,7 +69,7 @@ namespace Tiger.Api.Controllers.TSK
             ApiAction response = new ApiAction();
             try
             {
-                DI.Resolve<IBizContext>().GetInterfaceService()?.StartJob(action.Data?.ToString());
+                response = response.GetResponse(DI.Resolve<IBizContext>().GetInterfaceService()?.StartJob(action.Data?.ToString()) ?? new ApiAction("任务未启用", false), true);
             }
             catch (Exception ex)
             {
@@ -131,7 +131,7 @@ namespace Tiger.Api.Controllers.TSK
             ApiAction response = new ApiAction();
             try
             {
-                DI.Resolve<IBizContext>().GetInterfaceService()?.PauseJob(action.Data?.ToString());
+                response = response.GetResponse(DI.Resolve<IBizContext>().GetInterfaceService()?.PauseJob(action.Data?.ToString()) ?? new ApiAction("任务未启用", false), true);
             }
             catch (Exception ex)
             {
@@ -151,7 +151,7 @@ namespace Tiger.Api.Controllers.TSK
             ApiAction response = new ApiAction();
             try
             {
-                DI.Resolve<IBizContext>().GetInterfaceService()?.RemoveJob(action.Data?.ToString());
+                response = response.GetResponse(DI.Resolve<IBizContext>().GetInterfaceService()?.RemoveJob(action.Data?.ToString()) ?? new ApiAction("任务未启用", false), true);
             }
             catch (Exception ex)
             {
@@ -227,7 +227,7 @@ namespace Tiger.Api.Controllers.TSK
             ApiAction response = new ApiAction();
             try
             {
-                DI.Resolve<IBizContext>().GetInterfaceService()?.RemovefJob(action.Data?.ToString());
+                response = response.GetResponse(DI.Resolve<IBizContext>().GetInterfaceService()?.RemovefJob(action.Data?.ToString()) ?? new ApiAction("任务未启用", false), true);
             }
             catch (Exception ex)
             {

@@ -267,11 +267,12 @@ namespace Tiger.Api.iBiz
                 var links = new List<string>();
                 foreach (var file in files)
                 {
-                    using (var stream = File.Create(Path.Combine(folder, Path.GetFileName(file.FileName))))
+                    var name = Path.GetFileName(file.FileName);
+                    using (var stream = File.Create(Path.Combine(folder, name)))
                     {
                         await file.CopyToAsync(stream);
                     }
-                    links.Add(BizConfig.Link(input?.Folder, Path.GetFileName(file.FileName)));
+                    links.Add(BizConfig.Link(input?.Folder, name));
                 }
                 return Respond(new Result { Data = links });
             }

@@ -1,4 +1,4 @@
-// 首次提交的 using 所引用、但无需内容的命名空间
+// 控制器的 using 所引用、但无需内容的命名空间
 namespace Rhea.Core { }
 namespace Rhea.Util { }
 namespace Rhea.Common.Web { }

@@ -213,7 +213,7 @@ namespace Tiger.Business
         /// <summary>
         /// 删除内存中的任务
         /// </summary>
-        public ApiAction RemovefJob(string name)
+        public ApiAction RemoveTskJob(string name)
         {
             return Done(name, Stop(_fluentJobs, name));
         }

@@ -108,12 +108,12 @@ namespace Tiger.Api.iBiz
             /// <summary>
             /// 库存是否够扣
             /// </summary>
-            public ApiAction ValidateInventoryOperation(SqliteTransaction sugar, Repository<WMS_INVENTORY> dBContext, Business iBusiness,
+            public ApiAction ValidateInventoryOperation(SqliteTransaction tx, Repository<WMS_INVENTORY> inventoryRepository, Business business,
                 string bizCode, List<JObject> list, string actionName)
             {
                 foreach (var material in list.GroupBy(r => (string)r["MATERIAL_CODE"]))
                 {
-                    var stock = dBContext.Query(sugar, "MATERIAL_CODE = @code", new { code = material.Key }).Sum(s => s.QTY);
+                    var stock = inventoryRepository.Query(tx, "MATERIAL_CODE = @code", new { code = material.Key }).Sum(s => s.QTY);
                     if (stock < material.Sum(r => (decimal)r["QTY"]))
                     {
                         return new ApiAction($"物料 {material.Key} 库存不足，{actionName} 后库存将小于零", false);

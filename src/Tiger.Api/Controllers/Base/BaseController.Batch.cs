@@ -36,9 +36,9 @@ namespace Tiger.Api.Controllers.Base
             var json = action.GetResponse();
             try
             {
-                var thisobject = action.GetDataEntity();
-                var ids = thisobject.GetType().GetProperty("ids").GetValue(thisobject);
-                TableEntityType tableEntityType = (TableEntityType)thisobject.GetType().GetProperty("TableEntityType").GetValue(thisobject);
+                var entity = action.GetDataEntity();
+                var ids = entity.GetType().GetProperty("ids").GetValue(entity);
+                TableEntityType tableEntityType = (TableEntityType)entity.GetType().GetProperty("TableEntityType").GetValue(entity);
                 switch (tableEntityType)
                 {
                     case TableEntityType.Employee:
@@ -113,8 +113,8 @@ namespace Tiger.Api.Controllers.Base
             var json = action.GetResponse();
             try
             {
-                var thisobject = action.GetDataEntity();
-                string[] ids = ((string)thisobject.GetType().GetProperty("id").GetValue(thisobject)).Split(',');
+                var entity = action.GetDataEntity();
+                string[] ids = ((string)entity.GetType().GetProperty("id").GetValue(entity)).Split(',');
                 json = await Biz.Base.DeleteAsync(ids, action.IsAsync);
             }
             catch (Exception ex)
@@ -129,8 +129,8 @@ namespace Tiger.Api.Controllers.Base
             var json = action.GetResponse();
             try
             {
-                var thisobject = action.GetDataEntity();
-                string[] ids = new string[] { ((int)thisobject.GetType().GetProperty("id").GetValue(thisobject)).ToString() };
+                var entity = action.GetDataEntity();
+                string[] ids = new string[] { ((int)entity.GetType().GetProperty("id").GetValue(entity)).ToString() };
                 json = await Biz.Base.DeleteAsync(ids, action.IsAsync);
             }
             catch (Exception ex)
@@ -292,9 +292,9 @@ namespace Tiger.Api.Controllers.Base
             var json = action.GetResponse();
             try
             {
-                var thisobject = action.GetDataEntity();
+                var entity = action.GetDataEntity();
 
-                await Common.People.SmsSend.GetInstance().Cancel(((dynamic)thisobject).TraceId);
+                await Common.People.SmsSend.GetInstance().Cancel(((dynamic)entity).TraceId);
             }
             catch (Exception ex)
             {
@@ -309,7 +309,7 @@ namespace Tiger.Api.Controllers.Base
             var json = action.GetResponse();
             try
             {
-                var thisobject = action.GetDataEntity();
+                var entity = action.GetDataEntity();
 
                 await Common.People.SmsSend.GetInstance().DataReceiving();
             }
@@ -326,7 +326,7 @@ namespace Tiger.Api.Controllers.Base
             var json = action.GetResponse();
             try
             {
-                var thisobject = action.GetDataEntity();
+                var entity = action.GetDataEntity();
             }
             catch (Exception ex)
             {

@@ -241,7 +241,7 @@ namespace Tiger.Api.Controllers.Base
                     ? Business.DeleteInventory_I(action, BaseDBConfig.GetEntityType(action.Entity, action.BizCode), query, parameters)
                     : action.ActionName == "DeleteInventory_M"
                     ? Business.DeleteInventory_M(action, BaseDBConfig.GetEntityType(action.Entity, action.BizCode), query, parameters
-                    , (sugar,dBContext, iBusiness,bizCode, list) => Business.ValidateInventoryOperation(sugar,dBContext, iBusiness,bizCode, list, action.ActionName),
+                    , (tx, inventory, business, bizCode, list) => Business.ValidateInventoryOperation(tx, inventory, business, bizCode, list, action.ActionName),
                     _inventoryRepository)
                     : Business.DeleteAsync(action, BaseDBConfig.GetEntityType(action.Entity, action.BizCode), query, parameters);
 
@@ -280,7 +280,7 @@ namespace Tiger.Api.Controllers.Base
                    ? Business.DeleteInventory_I(action, BaseDBConfig.GetEntityType(action.Entity, action.BizCode), "", parameters, keys)
                    : action.ActionName == "DeleteInventory_M"
                     ? Business.DeleteInventory_M(action, BaseDBConfig.GetEntityType(action.Entity, action.BizCode), "", parameters
-                    , (sugar, dBContext, iBusiness, bizCode, list) => Business.ValidateInventoryOperation(sugar, dBContext, iBusiness, bizCode, list, action.ActionName)
+                    , (tx, inventory, business, bizCode, list) => Business.ValidateInventoryOperation(tx, inventory, business, bizCode, list, action.ActionName)
                     , _inventoryRepository, keys)
                    : Business.DeleteAsync(action, BaseDBConfig.GetEntityType(action.Entity, action.BizCode), "", parameters, keys);
 
@@ -313,7 +313,7 @@ namespace Tiger.Api.Controllers.Base
                     ? Business.DeleteInventory_I(action, BaseDBConfig.GetEntityType(action.Entity, action.BizCode), actions, parameters)
                     : action.ActionName == "DeleteInventory_M"
                     ? Business.DeleteInventory_M(action, BaseDBConfig.GetEntityType(action.Entity, action.BizCode), actions, parameters
-                    , (sugar,dBContext, iBusiness,bizCode, list) => Business.ValidateInventoryOperation(sugar, dBContext, iBusiness, bizCode, list, action.ActionName)
+                    , (tx, inventory, business, bizCode, list) => Business.ValidateInventoryOperation(tx, inventory, business, bizCode, list, action.ActionName)
                     , _inventoryRepository)
                     : Business.DeleteAsync(action, BaseDBConfig.GetEntityType(action.Entity, action.BizCode), actions, parameters);
 
@@ -691,7 +691,7 @@ namespace Tiger.Api.Controllers.Base
                     ? await Business.DeleteInventory_I(action, BaseDBConfig.GetEntityType(action.Entity, action.BizCode), query, parameters)
                     : action.ActionName == "DeleteInventory_M"
                     ? await Business.DeleteInventory_M(action, BaseDBConfig.GetEntityType(action.Entity, action.BizCode), query, parameters
-                    , (sugar,dBContext, iBusiness,bizCode, list) => Business.ValidateInventoryOperation(sugar, dBContext, iBusiness, bizCode, list, action.ActionName)
+                    , (tx, inventory, business, bizCode, list) => Business.ValidateInventoryOperation(tx, inventory, business, bizCode, list, action.ActionName)
                     , _inventoryRepository)
                     : await Business.DeleteAsync(action, BaseDBConfig.GetEntityType(action.Entity, action.BizCode), query, parameters);
 

@@ -227,7 +227,7 @@ namespace Tiger.Api.Controllers.TSK
             ApiAction response = new ApiAction();
             try
             {
-                response = response.GetResponse(DI.Resolve<IBizContext>().GetInterfaceService()?.RemovefJob(action.Data?.ToString()) ?? new ApiAction("任务未启用", false), true);
+                response = response.GetResponse(DI.Resolve<IBizContext>().GetInterfaceService()?.RemoveTskJob(action.Data?.ToString()) ?? new ApiAction("任务未启用", false), true);
             }
             catch (Exception ex)
             {

@@ -87,7 +87,7 @@ namespace Tiger.Api.iBiz
                 public async Task<ApiAction> UpdateMasterAndDetailAsync(List<dynamic> list, Repository<WMS_TASK> tasks,
                     Repository<SYS_MESSAGE> messages, Repository<WMS_LOCATION_INVENTORY> locationInventory)
                 {
-                    var arrivals = list.ConvertAll(a => (MATERIAL_ARRIVAL)((JObject)a).ToObject<MATERIAL_ARRIVAL>());
+                    var arrivals = list.ConvertAll(a => ((JObject)a).ToObject<MATERIAL_ARRIVAL>());
                     Db.Run(tx =>
                     {
                         foreach (var arrival in arrivals)

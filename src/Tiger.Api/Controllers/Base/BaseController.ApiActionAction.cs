@@ -19,7 +19,6 @@ public partial class BaseController : ControllerBase
     /// <returns>响应模型</returns>
     public async Task<IActionResult> ApiActionAction(ApiActionExt action)
     {
-        IActionResult result;
         ApiAction response;
         try
         {
@@ -37,7 +36,6 @@ public partial class BaseController : ControllerBase
         {
             response = action.ToApiAction().GetResponse().CatchExceptionWithLog(ex);
         }
-        result = Ok(response);
-        return result;
+        return Ok(response);
     }
 }

@@ -37,64 +37,64 @@ namespace Tiger.Api.Controllers.Base
             try
             {
                 var entity = action.GetDataEntity();
-                var ids = entity.GetType().GetProperty("ids").GetValue(entity);
+                var ids = (int[])entity.GetType().GetProperty("ids").GetValue(entity);
                 TableEntityType tableEntityType = (TableEntityType)entity.GetType().GetProperty("TableEntityType").GetValue(entity);
                 switch (tableEntityType)
                 {
                     case TableEntityType.Employee:
 
-                        json = await Biz.Employee.DeleteAsync((int[])ids, action.IsAsync);
+                        json = await Biz.Employee.DeleteAsync(ids, action.IsAsync);
                         break;
                     case TableEntityType.Menu:
-                        json = await Biz.Menu.DeleteAsync((int[])ids, action.IsAsync);
+                        json = await Biz.Menu.DeleteAsync(ids, action.IsAsync);
                         break;
                     case TableEntityType.Bom:
-                        json = await Biz.Bom.DeleteAsync((int[])ids, action.IsAsync);
+                        json = await Biz.Bom.DeleteAsync(ids, action.IsAsync);
                         break;
                     case TableEntityType.BomDetail:
-                        json = await Biz.BomDetail.DeleteAsync((int[])ids, action.IsAsync);
+                        json = await Biz.BomDetail.DeleteAsync(ids, action.IsAsync);
                         break;
                     case TableEntityType.LIMS_Record:
-                        json = await Biz.LIMS_Record.DeleteAsync((int[])ids, action.IsAsync);
+                        json = await Biz.LIMS_Record.DeleteAsync(ids, action.IsAsync);
                         break;
                     case TableEntityType.LIMS_Record_Formula:
-                        json = await Biz.LIMS_Record_Formula.DeleteAsync((int[])ids, action.IsAsync);
+                        json = await Biz.LIMS_Record_Formula.DeleteAsync(ids, action.IsAsync);
                         break;
                     case TableEntityType.ProducProductionBill:
-                        json = await Biz.ProductionBill.DeleteAsync((int[])ids, action.IsAsync);
+                        json = await Biz.ProductionBill.DeleteAsync(ids, action.IsAsync);
                         break;
                     case TableEntityType.ProducProductionCard:
-                        json = await Biz.ProductionCard.DeleteAsync((int[])ids, action.IsAsync);
+                        json = await Biz.ProductionCard.DeleteAsync(ids, action.IsAsync);
                         break;
                     case TableEntityType.ProducProductionBatch:
-                        json = await Biz.ProductionBatch.DeleteAsync((int[])ids, action.IsAsync);
+                        json = await Biz.ProductionBatch.DeleteAsync(ids, action.IsAsync);
                         break;
                     case TableEntityType.ProDevice:
-                        json = await Biz.Device.DeleteAsync((int[])ids, action.IsAsync);
+                        json = await Biz.Device.DeleteAsync(ids, action.IsAsync);
                         break;
                     case TableEntityType.ProFormula:
-                        json = await Biz.Formula.DeleteAsync((int[])ids, action.IsAsync);
+                        json = await Biz.Formula.DeleteAsync(ids, action.IsAsync);
                         break;
                     case TableEntityType.DeviceWeighing:
-                        json = await Biz.DeviceWeighing.DeleteAsync((int[])ids, action.IsAsync);
+                        json = await Biz.DeviceWeighing.DeleteAsync(ids, action.IsAsync);
                         break;
                     case TableEntityType.PagerConfig:
-                        json = await Biz.PagerConfig.DeleteAsync((int[])ids, action.IsAsync);
+                        json = await Biz.PagerConfig.DeleteAsync(ids, action.IsAsync);
                         break;
                     case TableEntityType.ProcessProcedure:
-                        json = await Biz.ProcessProcedure.DeleteAsync((int[])ids, action.IsAsync);
+                        json = await Biz.ProcessProcedure.DeleteAsync(ids, action.IsAsync);
                         break;
                     case TableEntityType.ProductionCard:
-                        json = await Biz.ProductionCard.DeleteAsync((int[])ids, action.IsAsync);
+                        json = await Biz.ProductionCard.DeleteAsync(ids, action.IsAsync);
                         break;
                     case TableEntityType.MCUSTOM:
-                        json = await Biz.MCUSTOM.DeleteAsync((int[])ids, action.IsAsync);
+                        json = await Biz.MCUSTOM.DeleteAsync(ids, action.IsAsync);
                         break;
                     case TableEntityType.PAction:
-                        json = await Biz.PAction.DeleteAsync((int[])ids, action.IsAsync);
+                        json = await Biz.PAction.DeleteAsync(ids, action.IsAsync);
                         break;
                     case TableEntityType.PKcInventoryLibrar:
-                        json = await Biz.PKcInventoryLibrar.DeleteAsync((int[])ids, action.IsAsync);
+                        json = await Biz.PKcInventoryLibrar.DeleteAsync(ids, action.IsAsync);
                         break;
                     default:
                          
@@ -179,99 +179,87 @@ namespace Tiger.Api.Controllers.Base
                 if (obj.GetType().GetProperty("TableEntityType") != null)
                 {
                     TableEntityType type = (TableEntityType)obj.GetType().GetProperty("TableEntityType").GetValue(obj);
+                    dynamic input = obj;
                     switch (type)
                     {
                         case TableEntityType.ProcessProcedureType:
-                            dynamic processProcedureType = obj;
-                            if (processProcedureType.list.Count > 0)
+                            if (input.list.Count > 0)
                             {
-                                return Ok(await Biz.ProcessProcedureType.BatchUpdateAsync(processProcedureType.list, true));
+                                return Ok(await Biz.ProcessProcedureType.BatchUpdateAsync(input.list, true));
                             }
-                            return Ok(await Biz.ProcessProcedureType.UpdateAsync(((dynamic)obj).model, true));
+                            return Ok(await Biz.ProcessProcedureType.UpdateAsync(input.model, true));
                         case TableEntityType.DeviceType:
-                            dynamic deviceType = obj;
-                            if (deviceType.list.Count > 0)
+                            if (input.list.Count > 0)
                             {
-                                return Ok(await Biz.DeviceType.BatchUpdateAsync(deviceType.list, true));
+                                return Ok(await Biz.DeviceType.BatchUpdateAsync(input.list, true));
                             }
                             break;
                         case TableEntityType.ProductionBatch:
-                            dynamic production = obj;
-                            if (production.list.Count > 0)
+                            if (input.list.Count > 0)
                             {
-                                return Ok(await Biz.ProductionBatch.BatchUpdateAsync(production.list, true));
+                                return Ok(await Biz.ProductionBatch.BatchUpdateAsync(input.list, true));
                             }
                             break;
                         case TableEntityType.Formula:
-                            dynamic Formula = obj;
-                            if (Formula.list.Count > 0)
+                            if (input.list.Count > 0)
                             {
-                                return Ok(await Biz.Formula.BatchUpdateAsync(Formula.list, true));
+                                return Ok(await Biz.Formula.BatchUpdateAsync(input.list, true));
                             }
-                            return Ok(await Biz.Formula.UpdateAsync(Formula.model, true));
+                            return Ok(await Biz.Formula.UpdateAsync(input.model, true));
                         case TableEntityType.ProductionLineFeeding:
-                            dynamic ProductionLineFeeding = obj;
-                            if (ProductionLineFeeding.list.Count > 0)
+                            if (input.list.Count > 0)
                             {
-                                return Ok(await Biz.PFeeding.BatchUpdateAsync(ProductionLineFeeding.list, true));
+                                return Ok(await Biz.PFeeding.BatchUpdateAsync(input.list, true));
                             }
-                            return Ok(await Biz.PFeeding.UpdateAsync(ProductionLineFeeding.model, true));
+                            return Ok(await Biz.PFeeding.UpdateAsync(input.model, true));
                         case TableEntityType.WorkIndicatoPlan:
-                            dynamic WorkIndicatoPlan = obj;
-                            if (WorkIndicatoPlan.list.Count > 0)
+                            if (input.list.Count > 0)
                             {
-                                return Ok(await Biz.WorkIndicatoPlan.BatchUpdateAsync(WorkIndicatoPlan.list, true));
+                                return Ok(await Biz.WorkIndicatoPlan.BatchUpdateAsync(input.list, true));
                             }
-                            return Ok(await Biz.WorkIndicatoPlan.UpdateAsync(WorkIndicatoPlan.model, true));
+                            return Ok(await Biz.WorkIndicatoPlan.UpdateAsync(input.model, true));
                         case TableEntityType.BasicReason:
-                            dynamic BasicReason = obj;
-                            if (BasicReason.list.Count > 0)
+                            if (input.list.Count > 0)
                             {
-                                return Ok(await Biz.BasicReason.BatchUpdateAsync(BasicReason.list, true));
+                                return Ok(await Biz.BasicReason.BatchUpdateAsync(input.list, true));
                             }
-                            return Ok(await Biz.BasicReason.UpdateAsync(BasicReason.model, true));
+                            return Ok(await Biz.BasicReason.UpdateAsync(input.model, true));
                         case TableEntityType.QCCheckPlan:
-                            dynamic QCCheckPlanList = obj;
-                            if (QCCheckPlanList.list.Count > 0)
+                            if (input.list.Count > 0)
                             {
-                                return Ok(await Biz.QCCheckPlan.BatchUpdateAsync(QCCheckPlanList.list, true));
+                                return Ok(await Biz.QCCheckPlan.BatchUpdateAsync(input.list, true));
                             }
-                            return Ok(await Biz.QCCheckPlan.UpdateAsync(QCCheckPlanList.model, true));
+                            return Ok(await Biz.QCCheckPlan.UpdateAsync(input.model, true));
                         case TableEntityType.EquipmentSchedul:
-                            dynamic EquipmentSchedul = obj;
-                            if (EquipmentSchedul.list.Count > 0)
+                            if (input.list.Count > 0)
                             {
-                                return Ok(await Biz.EquipmentSchedul.BatchUpdateAsync(EquipmentSchedul.list, true));
+                                return Ok(await Biz.EquipmentSchedul.BatchUpdateAsync(input.list, true));
                             }
-                            return Ok(await Biz.EquipmentSchedul.UpdateAsync(EquipmentSchedul.model, true));
+                            return Ok(await Biz.EquipmentSchedul.UpdateAsync(input.model, true));
                         case TableEntityType.ProLabel:
-                            dynamic proLabel = obj;
-                            if (proLabel.list.Count > 0)
+                            if (input.list.Count > 0)
                             {
-                                return Ok(await Biz.ProLabel.BatchUpdateAsync(proLabel.list, true));
+                                return Ok(await Biz.ProLabel.BatchUpdateAsync(input.list, true));
                             }
                             break;
                         case TableEntityType.ProductionCardDetail:
-                            dynamic proCardDetail = obj;
-                            if (proCardDetail.list.Count > 0)
+                            if (input.list.Count > 0)
                             {
-                                return Ok(await Biz.ProductionCardDetail.BatchUpdateAsync(proCardDetail.list, true));
+                                return Ok(await Biz.ProductionCardDetail.BatchUpdateAsync(input.list, true));
                             }
                             break;
                         case TableEntityType.ProductionPackage:
-                            dynamic proPackage = obj;
-                            if (proPackage.list.Count > 0)
+                            if (input.list.Count > 0)
                             {
-                                return Ok(await Biz.ProductionPackage.BatchUpdateAsync(proPackage.list, true));
+                                return Ok(await Biz.ProductionPackage.BatchUpdateAsync(input.list, true));
                             }
-                            return Ok(await Biz.ProductionPackage.UpdateAsync(proPackage.model, true));
+                            return Ok(await Biz.ProductionPackage.UpdateAsync(input.model, true));
                         case TableEntityType.Production_Certificate:
-                            dynamic iProductionCertificate = obj;
-                            if (iProductionCertificate.list.Count > 0)
+                            if (input.list.Count > 0)
                             {
-                                return Ok(await Biz.ProductionCertificate.BatchUpdateAsync(iProductionCertificate.list, true));
+                                return Ok(await Biz.ProductionCertificate.BatchUpdateAsync(input.list, true));
                             }
-                            return Ok(await Biz.ProductionCertificate.UpdateAsync(iProductionCertificate.model, true));
+                            return Ok(await Biz.ProductionCertificate.UpdateAsync(input.model, true));
                         default:
                             break;
                     }
@@ -309,7 +297,7 @@ namespace Tiger.Api.Controllers.Base
             var json = action.GetResponse();
             try
             {
-                var entity = action.GetDataEntity();
+                action.GetDataEntity();
 
                 await Common.People.SmsSend.GetInstance().DataReceiving();
             }
@@ -326,7 +314,7 @@ namespace Tiger.Api.Controllers.Base
             var json = action.GetResponse();
             try
             {
-                var entity = action.GetDataEntity();
+                action.GetDataEntity();
             }
             catch (Exception ex)
             {

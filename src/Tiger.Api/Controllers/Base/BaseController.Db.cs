@@ -23,7 +23,7 @@ namespace Tiger.Api.Controllers.Base
             ApiAction result;
             try
             {
-                result = action.GetResponse(await Biz.Base.AddListAsync((dynamic)action.GetDataEntity(), action.IsAsync));
+                result = action.GetResponse(await Biz.Base.AddListAsync(action.GetDataEntity(), action.IsAsync));
             }
             catch (Exception ex)
             {
@@ -45,10 +45,10 @@ namespace Tiger.Api.Controllers.Base
             {
                 var authOption = TryDeserializeJson<AuthOption>(action.Options?.ToString());
                 if (authOption.IsNullOrEmpty())
-                    result = action.GetResponse(await Biz.Base.CountAsync((dynamic)action.NewDataEntity(), (dynamic)action.GetDataEntity(),
+                    result = action.GetResponse(await Biz.Base.CountAsync(action.NewDataEntity(), action.GetDataEntity(),
                         action.IsAsync));
                 else
-                    result = action.GetResponse(await Biz.Base.CountByAuthAsync((dynamic)action.NewDataEntity(), (dynamic)action.GetDataEntity(),
+                    result = action.GetResponse(await Biz.Base.CountByAuthAsync(action.NewDataEntity(), action.GetDataEntity(),
                         authOption, action.IsAsync));
             }
             catch (Exception ex)

@@ -25,14 +25,14 @@ namespace Tiger.Api.Controllers.Base
         /// <returns></returns>
         public virtual async Task<IActionResult> DbBaseHandel(ApiActionExt action)
         {
-            ApiAction result = null;
+            ApiAction result;
 
             try
             {
                 AuthOption option = TryDeserializeJson<AuthOption>(action.Options?.ToString());
 
                 //无鉴权
-                if (option.IsNullOrEmpty() == true)
+                if (option.IsNullOrEmpty())
                 {
                     result = action.ToApiAction().GetResponse(await Biz.Base.QueryAsync(action.NewDataEntity(), action.GetDataEntity(), action.IsAsync,action.NeedInclude));
                 }
@@ -43,9 +43,9 @@ namespace Tiger.Api.Controllers.Base
                 }
 
             }
-            catch (Exception debugEx)
+            catch (Exception ex)
             {
-                result = action.ToApiAction().GetResponse().CatchExceptionWithLog(debugEx);
+                result = action.ToApiAction().GetResponse().CatchExceptionWithLog(ex);
             }
             return Ok(result);
         }

@@ -102,10 +102,9 @@ namespace Tiger.Api.Controllers.Base
         public async Task<IActionResult> ImportBatch(ApiAction<ImportInput> action)
         {
             ApiAction response;
-            IImportExcel biz = null!;
             try
             {
-                biz = DI.Resolve(action.Data!.typeFullName) as IImportExcel;
+                var biz = DI.Resolve(action.Data!.typeFullName) as IImportExcel;
                 response = await biz.ImportBatch(action.NewDataEntity(), action.Data);
             }
             catch (Exception ex)
